@@ -17,6 +17,7 @@ namespace UnityEngine
         public EventType type;
         public KeyCode keyCode;
         public char character;
+        public Vector2 delta;
         internal Vector2 point;   // the mouse in screen space
         public static Event current { get; internal set; }
         // The mouse in the current group's/window's space, through the inverse of GUI.matrix.

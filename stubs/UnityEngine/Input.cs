@@ -80,8 +80,3 @@ namespace UnityEngine
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
 }
-
-namespace UnityEngine.Rendering
-{
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-}
