@@ -420,7 +420,7 @@ namespace UnityEngine
             for (var t = type; t != null && !Engines(t) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!all && (f.IsNotSerialized || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
+                    if (!all && (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
                     object v = f.GetValue(from);
                     if (Serialisable(v)) f.SetValue(to, Copy(v, map, false));
                 }
