@@ -819,7 +819,7 @@ internal static class MarblesPanel
                 Art.DrawGlow(new Rect(cr.x - 12f, cr.y - 12f, cr.width + 24f, cr.height + 24f),
                     new Color(Colours[i].r, Colours[i].g, Colours[i].b, 0.45f));
             }
-            Art.DrawSurface(cr, picked ? Art.Elevation.Alive : hot ? Art.Elevation.Raised : Art.Elevation.Resting,
+            Art.DrawSurface(cr, picked ? Art.Elevation.Floating : hot ? Art.Elevation.Raised : Art.Elevation.Flat,
                 picked ? new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 1f)
                     : new Color(Theme.Stone.r, Theme.Stone.g, Theme.Stone.b, hot ? 1f : 0.8f),
                 picked ? Colours[i] : Theme.BrassDim);

@@ -247,7 +247,7 @@ namespace BRATAVIK.Huskarl
             GUI.Label(r, Slots.Name(symbol).Substring(0, 1), style);
         }
 
-        internal static bool DrawSprite(Rect rect, Sprite sprite, float alpha)
+        internal static bool DrawSprite(Rect rect, Sprite sprite, float alpha = 1f)
         {
             if (sprite == null || sprite.texture == null) return false;
             try

@@ -232,7 +232,7 @@ namespace BRATAVIK.Shared
             }
         }
 
-        public static void Outline(Rect r, Color c, float w)
+        public static void Outline(Rect r, Color c, float w = 1f)
         {
             Fill(new Rect(r.x, r.y, r.width, w), c);
             Fill(new Rect(r.x, r.yMax - w, r.width, w), c);
