@@ -121,10 +121,19 @@ namespace UnityEngine
             get
             {
                 // Inverse of Euler(): R = Ry * Rx * Rz.
-                float sx = 2f * (w * x - y * z);
-                float ex = MathF.Abs(sx) >= 1f ? MathF.CopySign(MathF.PI / 2, sx) : MathF.Asin(sx);
-                float ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                float ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
+                float sx = 2f * (w * x - y * z), ex, ey, ez;
+                if (MathF.Abs(sx) > 0.99999f)
+                {
+                    // Looking straight up or down: the roll is folded into the yaw.
+                    ex = MathF.CopySign(MathF.PI / 2, sx); ez = 0;
+                    ey = MathF.Atan2(2f * (w * y - x * z), 1f - 2f * (y * y + z * z));
+                }
+                else
+                {
+                    ex = MathF.Asin(sx);
+                    ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
+                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
+                }
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
             set => this = Euler(value);
