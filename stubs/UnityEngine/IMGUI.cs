@@ -275,6 +275,13 @@ namespace UnityEngine
             s_groups.Push((o, Shown(r)));
         }
         public static void EndGroup() => s_groups.Pop();
+        // Nothing scrolls it here: the position given is kept.
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+        {
+            s_groups.Push((Offset + position.position - scrollPosition - viewRect.position, Shown(position)));
+            return scrollPosition;
+        }
+        public static void EndScrollView() => s_groups.Pop();
 
         public static Rect Window(int id, Rect r, WindowFunction func, string title) => Window(id, r, func, new GUIContent(title), null);
         public static Rect Window(int id, Rect r, WindowFunction func, string title, GUIStyle style) => Window(id, r, func, new GUIContent(title), style);

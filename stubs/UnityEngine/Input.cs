@@ -37,6 +37,7 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
         internal static readonly List<KeyCode> Queued = new List<KeyCode>();
         public static Vector3 mousePosition { get; internal set; }
+        public static Vector2 mouseScrollDelta { get; internal set; }
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);

@@ -107,12 +107,12 @@ namespace UnityEngine
         public Vector3[] vertices
         {
             get => (Vector3[])m_vertices.Clone();
-            set
-            {
-                m_vertices = (Vector3[])value.Clone();
-                bounds = new Bounds(value.Length > 0 ? value[0] : Vector3.zero, Vector3.zero);
-                foreach (var v in value) bounds.Encapsulate(v);
-            }
+            set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
+        }
+        public void RecalculateBounds()
+        {
+            bounds = new Bounds(m_vertices.Length > 0 ? m_vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in m_vertices) bounds.Encapsulate(v);
         }
     }
 
@@ -128,6 +128,7 @@ namespace UnityEngine
         public RigidbodyConstraints constraints;
     }
     public class Collider : Component { }
+    public class Joint : Component { }
 
     public class Renderer : Component
     {
