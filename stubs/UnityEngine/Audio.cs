@@ -7,11 +7,10 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        float[] m_data = new float[0];
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0 : (float)samples / frequency;
+        float[] m_data;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples)
@@ -19,16 +18,11 @@ namespace UnityEngine
             Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(m_data, offsetSamples * channels, data, 0, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
     {
-        public float spatialBlend, volume = 1f;
+        public float spatialBlend;
         public bool playOnAwake = true, bypassReverbZones;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         // Every clip played, in order.

@@ -1,5 +1,4 @@
-// A plain stand-in for Unity (UnityEngine): Time, Input, Cursor, Screen, SystemInfo and Debug, fed by StandIn.Step.
-using System;
+// A plain stand-in for Unity (UnityEngine): Time, Input, Cursor, Screen and SystemInfo, fed by StandIn.Step.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -31,29 +30,22 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    // Keys and buttons pressed through StandIn are down for one frame and up the next.
+    // Keys and buttons pressed through StandIn are down for the next frame.
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Held = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
-        internal static readonly List<KeyCode> Queued = new List<KeyCode>();
-        public static Vector3 mousePosition { get; internal set; }
-        public static Vector2 mouseScrollDelta { get; internal set; }
+        internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>(), Queued = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        public static bool GetKey(KeyCode key) => Down.Contains(key);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => Down.Count > 0;
+        public static bool GetMouseButton(int button) => Down.Contains(KeyCode.Mouse0 + button);
+        public static Vector2 mouseScrollDelta => Vector2.zero;
 
         internal static void NextFrame()
         {
-            Up.Clear(); Up.UnionWith(Held);
-            Down.Clear(); Held.Clear();
-            Down.UnionWith(Queued); Held.UnionWith(Queued);
+            Down.Clear();
+            Down.UnionWith(Queued);
             Queued.Clear();
         }
-        internal static void Clear() { Down.Clear(); Held.Clear(); Up.Clear(); Queued.Clear(); }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -71,13 +63,5 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType = Rendering.GraphicsDeviceType.Direct3D11;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.WriteLine(e);
     }
 }

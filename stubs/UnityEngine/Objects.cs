@@ -10,14 +10,13 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
     public class Object
     {
-        internal static int s_nextId;
-        internal int m_id = ++s_nextId;
+        static int s_nextId;
+        readonly int m_id = ++s_nextId;
         string _name = "";
         internal bool m_destroyed;
         public HideFlags hideFlags;
@@ -47,27 +46,22 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o)
         {
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.m_keep = true;
+            var t = go?.transform;
+            while (t?.m_parent != null) t = t.m_parent;
+            if (t != null) t.gameObject.m_keep = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        // The copy keeps its local position, rotation and scale under the parent (worldPositionStays
+        // false), or its place in the world (true).
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            if (!worldPositionStays) return (T)Engine.Clone(original, parent, false, default, default);
-            var c = (T)Engine.Clone(original, null, false, default, default);
-            Engine.TransformOf(c)?.SetParent(parent, true);
-            return c;
+            var t = Engine.TransformOf(original);
+            return worldPositionStays ? (T)Engine.Clone(original, parent, true, t.position, t.rotation) : (T)Engine.Clone(original, parent, false, default, default);
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, default, default);
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sort);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
-            Engine.AllOf<T>(inactive == FindObjectsInactive.Include).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => Engine.AllOf<T>(false).ToArray();
         public static T FindObjectOfType<T>() where T : Object => Engine.AllOf<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public static class Resources
@@ -79,26 +73,19 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true, m_keep;
-        public int layer;
-        public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, null) { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
             Attach(transform);
             Engine.Objects.Add(this);
-            if (components != null) foreach (var t in components) AddComponent(t);
         }
         internal GameObject(string name, bool bare) { this.name = name; Engine.Objects.Add(this); }
         internal void Attach(Component c) { c.m_gameObject = this; m_components.Add(c); }
 
         public Transform transform { get; internal set; }
-        public GameObject gameObject => this;
-        public bool activeSelf => m_activeSelf;
-        public bool activeInHierarchy => !m_destroyed && m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !m_destroyed && m_activeSelf && (transform.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
             if (m_activeSelf == value) return;
@@ -107,28 +94,25 @@ namespace UnityEngine
             if (!was && activeInHierarchy) Engine.Activate(this);
             else if (was && !activeInHierarchy) Engine.Deactivate(this);
         }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        // A ParticleSystem brings its renderer with it, as in Unity.
         public Component AddComponent(Type type)
         {
+            if (type == typeof(ParticleSystem) && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (activeInHierarchy) Engine.Wake(c);
             return c;
         }
 
-        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(c => !c.m_destroyed && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T GetComponent<T>() => Engine.Comps<T>(this, false, false).FirstOrDefault();
         public T[] GetComponents<T>() => Engine.Comps<T>(this, false, false).ToArray();
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => Engine.Comps<T>(this, true, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Engine.Comps<T>(this, true, includeInactive).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).ToArray();
 
-        public static GameObject Find(string name) => Engine.Objects.FirstOrDefault(g => !g.m_destroyed && g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object
@@ -138,17 +122,11 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name; set => m_gameObject.name = value; }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.tag == t;
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -164,14 +142,13 @@ namespace UnityEngine
                 if (m_awake && m_gameObject != null && m_gameObject.activeInHierarchy) Engine.Send(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Vector3 m_pos, m_scale = Vector3.one;
         internal Quaternion m_rot = Quaternion.identity;
@@ -181,7 +158,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_pos; set => m_pos = value; }
         public Quaternion localRotation { get => m_rot; set => m_rot = value; }
         public Vector3 localScale { get => m_scale; set => m_scale = value; }
-        public Vector3 localEulerAngles { get => m_rot.eulerAngles; set => m_rot = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => m_parent == null ? m_pos : m_parent.TransformPoint(m_pos);
@@ -192,12 +168,9 @@ namespace UnityEngine
             get => m_parent == null ? m_rot : m_parent.rotation * m_rot;
             set => m_rot = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_scale : Vector3.Scale(m_parent.lossyScale, m_scale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-        public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -211,21 +184,10 @@ namespace UnityEngine
             return new Vector3(Div(l.x, m_scale.x), Div(l.y, m_scale.y), Div(l.z, m_scale.z));
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Rotate(float x, float y, float z) => m_rot = m_rot * Quaternion.Euler(x, y, z);
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 up) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d, up); }
-        public void LookAt(Transform target) => LookAt(target.position);
+        public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root => m_parent == null ? this : m_parent.root;
         public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -254,7 +216,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public void DetachChildren() { foreach (var c in m_children.ToList()) c.SetParent(null, true); }
     }
 
     // The engine's side of the object model: every live GameObject, the messages sent to behaviours,
@@ -281,7 +242,7 @@ namespace UnityEngine
             var m = Method(c.GetType(), name);
             if (m == null) return;
             try { m.Invoke(c, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            catch (TargetInvocationException e) { Console.WriteLine(e.InnerException); }
         }
 
         internal static void Wake(Component c)
@@ -365,21 +326,15 @@ namespace UnityEngine
             foreach (var p in due) Kill(p.obj);
         }
 
-        internal static Transform TransformOf(Object o) => (o as GameObject)?.transform ?? (o as Component)?.transform;
+        internal static Transform TransformOf(Object o) => (o as GameObject)?.transform ?? ((Component)o).transform;
 
         // Instantiate: copies the GameObject with its children and components; references to objects
         // inside the copied tree point at the copies; then the copies wake.
         internal static Object Clone(Object original, Transform parent, bool place, Vector3 pos, Quaternion rot)
         {
             if (original is null || original.m_destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject src = (original as GameObject) ?? (original as Component)?.gameObject;
+            GameObject src = TransformOf(original).gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            if (src == null)
-            {
-                var copy = (Object)Copy(original, map, true);
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             var root = CloneTree(src, map);
             root.name = src.name + "(Clone)";
             foreach (var pair in map.ToList())
@@ -392,7 +347,7 @@ namespace UnityEngine
         }
         static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
         {
-            var go = new GameObject(src.name, true) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags, m_activeSelf = src.m_activeSelf };
+            var go = new GameObject(src.name, true) { hideFlags = src.hideFlags, m_activeSelf = src.m_activeSelf };
             map[src] = go;
             foreach (var c in src.m_components)
             {
@@ -413,8 +368,10 @@ namespace UnityEngine
         }
         static bool Engines(Type t) => t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform);
 
-        // Copies a component's fields as Unity serialises them: public ones and [SerializeField] ones;
-        // engine bookkeeping and non-serialisable values (dictionaries, delegates) keep the copy's own.
+        // Copies a component's fields as Unity serialises them: the public and [SerializeField] ones, not
+        // readonly or [NonSerialized] ones. Objects inside the copied tree point at their copies; arrays,
+        // lists and plain classes are copied deep; dictionaries, delegates and other System objects are
+        // not serialised, so the copy keeps its own.
         static void CopyFields(object from, object to, Type type, Dictionary<object, object> map, bool all)
         {
             for (var t = type; t != null && !Engines(t) && t != typeof(object); t = t.BaseType)
@@ -422,37 +379,34 @@ namespace UnityEngine
                 {
                     if (!all && (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField))))) continue;
                     object v = f.GetValue(from);
-                    if (Serialisable(v)) f.SetValue(to, Copy(v, map, false));
+                    if (v == null || Serialised(v.GetType())) f.SetValue(to, Copy(v, map));
                 }
         }
-        static bool Serialisable(object v) =>
-            v == null || v is Object || v is string || v.GetType().IsValueType || v is Array ||
-            (v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)) ||
-            !(v.GetType().Namespace ?? "").StartsWith("System") && !(v is Delegate);
-        static object Copy(object v, Dictionary<object, object> map, bool asset)
+        static bool Serialised(Type t) => !typeof(Delegate).IsAssignableFrom(t) && (t.IsPrimitive || t.IsEnum || t.IsArray || t == typeof(string)
+            || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) || !(t.Namespace ?? "").StartsWith("System"));
+        static object Copy(object v, Dictionary<object, object> map)
         {
-            if (v == null || v is string || v.GetType().IsPrimitive || v.GetType().IsEnum) return v;
+            Type type = v?.GetType();
+            if (v == null || v is string || type.IsPrimitive || type.IsEnum) return v;
             if (map.TryGetValue(v, out var mapped)) return mapped;
-            if (v is Object && !asset) return v;
+            if (v is Object || type.IsValueType && type.Namespace == "UnityEngine") return v;
             if (v is Array a)
             {
-                var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                var na = Array.CreateInstance(type.GetElementType(), a.Length);
                 map[v] = na;
-                for (int i = 0; i < a.Length; i++) na.SetValue(Copy(a.GetValue(i), map, false), i);
+                for (int i = 0; i < a.Length; i++) na.SetValue(Copy(a.GetValue(i), map), i);
                 return na;
             }
-            if (v is IList list && v.GetType().IsGenericType)
+            if (v is IList list && type.IsGenericType)
             {
-                var nl = (IList)Activator.CreateInstance(v.GetType());
+                var nl = (IList)Activator.CreateInstance(type);
                 map[v] = nl;
-                foreach (var e in list) nl.Add(Copy(e, map, false));
+                foreach (var e in list) nl.Add(Copy(e, map));
                 return nl;
             }
-            if (v.GetType().IsValueType && v.GetType().Namespace == "UnityEngine") return v;
             object n = s_clone.Invoke(v, null);
-            if (!v.GetType().IsValueType) map[v] = n;
-            CopyFields(v, n, v.GetType(), map, true);
-            if (n is Object no) no.m_id = ++Object.s_nextId;
+            if (!type.IsValueType) map[v] = n;
+            CopyFields(v, n, type, map, true);
             return n;
         }
         static readonly MethodInfo s_clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14 }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5, MeshRenderer = 13 }
     public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, Mesh = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 
@@ -65,7 +65,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             // What the xxxMultiplier properties of a module read and scale.
             internal float Multiplier => mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves ? curveMultiplier : constantMax;
@@ -80,9 +79,7 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             public Gradient gradient;
-            public Color color;
-            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
-            public MinMaxGradient(Color color) : this() { this.color = color; }
+            public MinMaxGradient(Gradient gradient) { this.gradient = gradient; }
         }
         public struct Burst { }
 

@@ -6,13 +6,12 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width, height;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
     }
@@ -21,31 +20,33 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public Color[] m_pixels;
-        public TextureFormat format;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width; this.height = height; this.format = format;
+            this.width = width; this.height = height;
             m_pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, m_pixels.Length);
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public int antiAliasing = 1;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public void Release() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture;
         public Rect textureRect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, textureRect = rect };
     }
 
     public class Shader : Object
     {
         internal static readonly List<Shader> s_all = new List<Shader>();
+        // A shader of that name (the same one each time).
         public static Shader Find(string name)
         {
             var s = s_all.FirstOrDefault(x => x.name == name);
@@ -73,12 +74,15 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
-        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public Vector3 size => extents * 2f;
+        Vector3 min => center - extents;
+        Vector3 max => center + extents;
+        public void Encapsulate(Vector3 p)
+        {
+            Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p);
+            extents = (hi - lo) * 0.5f; center = lo + extents;
+        }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        void SetMinMax(Vector3 lo, Vector3 hi) { extents = (hi - lo) * 0.5f; center = lo + extents; }
         // The box's corners carried through a matrix, bounded.
         internal Bounds Through(Matrix4x4 m)
         {
@@ -107,12 +111,12 @@ namespace UnityEngine
         public Vector3[] vertices
         {
             get => (Vector3[])m_vertices.Clone();
-            set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
-        }
-        public void RecalculateBounds()
-        {
-            bounds = new Bounds(m_vertices.Length > 0 ? m_vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in m_vertices) bounds.Encapsulate(v);
+            set
+            {
+                m_vertices = (Vector3[])value.Clone();
+                bounds = new Bounds(value.Length > 0 ? value[0] : Vector3.zero, Vector3.zero);
+                foreach (var v in value) bounds.Encapsulate(v);
+            }
         }
     }
 
@@ -185,7 +189,7 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     // Render draws nothing.
     public class Camera : Behaviour
     {
@@ -195,13 +199,6 @@ namespace UnityEngine
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public bool allowHDR = true, allowMSAA = true;
         public void Render() { }
-    }
-
-    public class RenderTexture : Texture
-    {
-        public int depth, antiAliasing = 1;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
-        public void Release() { }
     }
 
     public static class RenderSettings
@@ -214,7 +211,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4 }
+    public enum ShadowCastingMode { Off, On }
+    public enum AmbientMode { Skybox = 0, Flat = 3 }
 }

@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void Click(Vector2 guiPoint)
         {
             Input.Queued.Add(KeyCode.Mouse0);
-            Input.mousePosition = new Vector3(guiPoint.x, UnityEngine.Screen.height - guiPoint.y, 0);
             Events.Add(new Event { type = EventType.MouseDown, point = guiPoint });
             Events.Add(new Event { type = EventType.MouseUp, point = guiPoint });
         }
@@ -73,7 +72,8 @@ namespace UnityEngine
             foreach (var go in Engine.Objects.ToList())
                 if (go.transform.m_parent == null && !go.m_keep) Engine.Kill(go);
             Engine.Pending.Clear();
-            Input.Clear();
+            Input.Down.Clear();
+            Input.Queued.Clear();
             Events.Clear();
             Screen = new List<Control>();
             GUI.ResetFocus();
