@@ -7,9 +7,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -81,6 +80,7 @@ namespace UnityEngine
             Attach(transform);
             Engine.Objects.Add(this);
         }
+        // Without a transform: Instantiate gives it the copy of one.
         internal GameObject(string name, bool bare) { this.name = name; Engine.Objects.Add(this); }
         internal void Attach(Component c) { c.m_gameObject = this; m_components.Add(c); }
 
@@ -112,7 +112,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Engine.Comps<T>(this, true, includeInactive).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).ToArray();
-
     }
 
     public class Component : Object

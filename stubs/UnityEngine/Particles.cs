@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, Mesh = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
 
     public struct Keyframe
     {
@@ -67,11 +67,11 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             // What the xxxMultiplier properties of a module read and scale.
-            internal float Multiplier => mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves ? curveMultiplier : constantMax;
+            internal float Multiplier => mode == ParticleSystemCurveMode.Curve ? curveMultiplier : constantMax;
             internal MinMaxCurve Scaled(float to)
             {
                 var c = this;
-                if (mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves) c.curveMultiplier = to;
+                if (mode == ParticleSystemCurveMode.Curve) c.curveMultiplier = to;
                 else { if (constantMax != 0) c.constantMin *= to / constantMax; c.constantMax = to; }
                 return c;
             }

@@ -41,7 +41,7 @@ namespace UnityEngine
         }
 
         // One frame: time, input, Start/Update/LateUpdate, pending destroys, then OnGUI for each queued
-        // event and a Repaint pass that fills Screen.
+        // event and a Repaint pass that fills Screen, then what OnGUI destroyed.
         public static void Step(float dt = 1f / 60f)
         {
             Time.deltaTime = Time.unscaledDeltaTime = dt;
@@ -59,6 +59,7 @@ namespace UnityEngine
             Events.Clear();
             foreach (var e in events) GUI.Pass(e, Live().Where(b => Engine.Has(b, "OnGUI")).ToList());
             Screen = GUI.Pass(new Event { type = EventType.Repaint }, Live().Where(b => Engine.Has(b, "OnGUI")).ToList());
+            Engine.RunPending();
         }
 
         static IEnumerable<MonoBehaviour> Live() =>
