@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace BRATAVIK.Huskarl
 {
-    internal sealed class HuskarlNpc : MonoBehaviour, Interactable
+    internal sealed class HuskarlNpc : MonoBehaviour, Interactable, Hoverable
     {
         private ZNetView _nview;
         private float _nextHold;
@@ -298,5 +298,7 @@ namespace BRATAVIK.Huskarl
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+        public string GetHoverText() { return HoverText(); }
+        public string GetHoverName() { return NpcName; }
     }
 }

@@ -6,7 +6,7 @@ namespace BRATAVIK.Huskarl
 {
     internal static class PanelInput
     {
-        public static bool Blocking => HuskarlPanel.IsOpen || PlaceMode.Active || SlotsPanel.IsOpen || MarblesPanel.IsOpen || PlinkoPanel.IsOpen || GuisePanel.IsOpen || BankPanel.IsOpen;
+        public static bool Blocking => HuskarlPanel.BlocksGameInput || PlaceMode.Active || SlotsPanel.IsOpen || MarblesPanel.IsOpen || PlinkoPanel.IsOpen || GuisePanel.IsOpen || BankPanel.IsOpen;
         public static bool WindowsUp => HuskarlPanel.WindowVisible || SlotsPanel.IsOpen || MarblesPanel.IsOpen || PlinkoPanel.IsOpen || GuisePanel.IsOpen || BankPanel.IsOpen;
 
         internal static void ReturnCursorToGame()
