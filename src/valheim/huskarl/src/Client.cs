@@ -93,6 +93,7 @@ namespace BRATAVIK.Huskarl
                 // prefabs in. None of it is worth keeping a whole session.
                 Catalog.Invalidate();
                 Bank.Forget();
+                Currency.Forget();
             }
             _sceneWasLoaded = loaded;
         }

@@ -130,6 +130,7 @@ namespace BRATAVIK.Huskarl
                 Table = Slots.FromText(File.ReadAllText(Path), out int cost, out string[] prefabs, out int version,
                                        out bool pinned);
                 Prefabs = prefabs;
+                Currency.Forget();
                 Stake = cost;
 
                 // A file written by an older mod is replaced outright, once, rather
@@ -150,7 +151,7 @@ namespace BRATAVIK.Huskarl
 
                 HuskarlPlugin.Log.LogInfo($"Huskarl: paytable loaded. Stake {Stake} gold, " +
                     $"{Slots.GoldReturn(Table, Stake) * 100:0.0}% of gold comes back, " +
-                    $"{Slots.SowiloPer(Table, Stake):0.0} Sowilo per 1000 gold staked.");
+                    $"{Slots.SowiloPer(Table, Stake) * 1000:0.0} Sowilo per 1000 gold staked.");
             }
             catch (Exception e)
             {
@@ -169,7 +170,7 @@ namespace BRATAVIK.Huskarl
                 var package = new ZPackage();
                 package.Write(1);
                 package.Write(Stake);
-                package.Write(Slots.ToText(Table, Stake));
+                package.Write(Slots.ToText(Table, Stake, Prefabs));
                 rpc.InvokeRoutedRPC(peerId, RpcName, package);
             }
             catch (Exception e)
@@ -198,8 +199,9 @@ namespace BRATAVIK.Huskarl
 
                 package.ReadInt();
                 string text = package.ReadString();
-                Table = Slots.FromText(text, out int cost);
+                Table = Slots.FromText(text, out int cost, out string[] prefabs);
                 Stake = cost;
+                Prefabs = prefabs; Currency.Forget();
                 FromServer = true;
                 HuskarlPlugin.Log.LogInfo($"Huskarl: the server's paytable is in force. Stake {Stake} gold.");
             }
