@@ -44,6 +44,15 @@ namespace BRATAVIK.Huskarl
 
         internal static string Showing { get { return _subjectPrefab; } }
 
+        internal static VisEquipment Subject { get { return _subjectVis; } }
+
+        /// <summary>Turns the camera back to where it started and frames the body again.</summary>
+        internal static void Recenter()
+        {
+            _yaw = 150f;
+            Frame();
+        }
+
         internal static void Show(string prefabName)
         {
             try
