@@ -93,7 +93,7 @@ namespace BRATAVIK.Huskarl
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using BRATAVIK.Huskarl;
+
+namespace Huskarl.Tests
+{
+    // Loads the plug-in once per process through the BepInEx stand-in's chainloader, as the game
+    // does, and starts a fresh small world for each test.
+    internal static class Harness
+    {
+        internal static string LoadLog { get; private set; }
+
+        internal static void Start(bool server = true)
+        {
+            if (LoadLog == null)
+            {
+                BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "huskarl-tests-" + Environment.ProcessId);
+                Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+                LoadLog = Capture(() => Chainloader.LoadPlugins(typeof(HuskarlPlugin).Assembly));
+            }
+            GameHost.StartWorld(server);
+        }
+
+        // What the plug-in and the game wrote to the console while the action ran.
+        internal static string Capture(Action action)
+        {
+            TextWriter was = Console.Out;
+            var into = new StringWriter();
+            Console.SetOut(into);
+            try { action(); }
+            finally { Console.SetOut(was); }
+            return into.ToString();
+        }
+    }
+}
