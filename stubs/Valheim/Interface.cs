@@ -278,7 +278,11 @@ public static class ZCursor
 // has the mouse.
 public class GameCamera : MonoBehaviour
 {
+    public static GameCamera instance;
     public float m_distance = 4f;
+
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
 
     void LateUpdate()
     {

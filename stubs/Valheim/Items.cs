@@ -109,12 +109,22 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
-    public bool AddItem(GameObject prefab, int amount)
+    // Room for that many of the prefab's item: in its stacks here and in empty slots.
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        var data = prefab.GetComponent<ItemDrop>().m_itemData;
+        int max = data.m_shared.m_maxStackSize, room = (m_width * m_height - m_inventory.Count) * max;
+        foreach (var have in m_inventory) if (have.m_shared.m_name == data.m_shared.m_name) room += max - have.m_stack;
+        return room >= (stack < 0 ? data.m_stack : stack);
+    }
+
+    // The item added, or null when some of it did not fit.
+    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
         var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
-        return AddItem(item);
+        return AddItem(item) ? item : null;
     }
 
     // Fills the stacks already there, then empty slots; false when some of it did not fit.
