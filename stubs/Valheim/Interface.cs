@@ -20,14 +20,12 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(' ');
         }
@@ -132,15 +130,16 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-// The crosshair: the hover text of what the local player looks at.
+// The crosshair: the hover text of what the local player looks at (the first of its Hoverables that
+// has any).
 public class Hud : MonoBehaviour
 {
     void OnGUI()
     {
         GameObject hover = Player.m_localPlayer == null ? null : Player.m_localPlayer.GetHoverObject();
-        Hoverable hoverable = hover == null ? null : hover.GetComponentInParent<Hoverable>();
-        string text = hoverable == null ? "" : hoverable.GetHoverText();
-        if (text.Length > 0) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
+        if (hover == null) return;
+        string text = hover.GetComponentsInParent<Hoverable>().Select(h => h.GetHoverText()).FirstOrDefault(t => t.Length > 0);
+        if (text != null) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
     }
 }
 
@@ -274,8 +273,8 @@ public static class ZCursor
     public static void SetVisible(bool visible) => Cursor.visible = visible;
 }
 
-// Follows the player from behind (the scroll wheel sets how far) and holds the cursor while the game
-// has the mouse.
+// Follows the player from behind (the scroll wheel sets how far), looking at the ground two metres
+// ahead of them where they aim, and holds the cursor while the game has the mouse.
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -290,8 +289,8 @@ public class GameCamera : MonoBehaviour
         if (player == null) return;
         var controller = player.GetComponent<PlayerController>();
         if (controller != null && controller.TakeInput(true)) m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
-        transform.rotation = player.transform.rotation;
         transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * m_distance;
+        transform.LookAt(player.transform.position + player.transform.forward * 2f);
         bool free = Terminal.IsVisible() || StoreGui.IsVisible();
         ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         ZCursor.SetVisible(free);

@@ -55,7 +55,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public int m_value;
@@ -85,7 +84,7 @@ public class ItemDrop : MonoBehaviour
         public string GetTooltip(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
-            string text = "<b>" + m_shared.m_name + "</b>\n" + m_shared.m_description + "\n$item_weight: " +
+            string text = "<b>" + m_shared.m_name + "</b>\n$item_weight: " +
                           (m_shared.m_weight * stack).ToString("0.0");
             if (m_shared.m_value > 0) text += "\n$item_value: " + (m_shared.m_value * stack);
             if (m_shared.m_maxStackSize > 1) text += "\n$item_stack: " + stack + "/" + m_shared.m_maxStackSize;
@@ -155,19 +154,6 @@ public class Inventory
         item.m_stack -= amount;
         if (item.m_stack <= 0) m_inventory.Remove(item);
         return true;
-    }
-
-    // By the item's name ($token), from the first stack on.
-    public void RemoveItem(string name, int amount)
-    {
-        foreach (var item in m_inventory.ToArray())
-        {
-            if (amount <= 0) return;
-            if (item.m_shared.m_name != name) continue;
-            int take = Mathf.Min(item.m_stack, amount);
-            RemoveItem(item, take);
-            amount -= take;
-        }
     }
 
     public int CountItems(string name)

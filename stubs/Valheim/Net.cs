@@ -198,8 +198,8 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => 4211L;
 }
 
-// Named messages routed to a peer. A message to this machine (or to everybody) is handled here; one
-// to another peer goes to the host, which keeps it in GameHost.Sent.
+// Named messages routed to a peer. One to this machine (or to everybody) is handled here by its
+// registered handler; one to another peer goes to the host, which keeps it in GameHost.Sent.
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -215,11 +215,8 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var package = (ZPackage)parameters[0];
-        if (targetPeerID == ZDOMan.GetSessionID() || targetPeerID == Everybody)
-        {
-            if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), new ZPackage(package.GetArray()));
-        }
-        if (targetPeerID != ZDOMan.GetSessionID()) GameHost.Send(targetPeerID, methodName, package);
+        if (targetPeerID != ZDOMan.GetSessionID() && targetPeerID != Everybody) GameHost.Send(targetPeerID, methodName, package);
+        else if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), new ZPackage(package.GetArray()));
     }
 }
 

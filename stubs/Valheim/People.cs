@@ -381,7 +381,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType) => skillType == SkillType.None ? 0f : GetSkill(skillType).m_level;
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
-    public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
 
     Skill GetSkill(SkillType skillType)
     {
