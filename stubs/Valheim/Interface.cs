@@ -143,7 +143,7 @@ public class Hud : MonoBehaviour
     }
 }
 
-// The nameplates over the characters near the player that show one.
+// The nameplates over characters, by character. The stand-in draws none, so the table stays empty.
 public class EnemyHud : MonoBehaviour
 {
     public class HudData
@@ -157,36 +157,6 @@ public class EnemyHud : MonoBehaviour
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-
-    void LateUpdate()
-    {
-        Player player = Player.m_localPlayer;
-        foreach (Character character in FindObjectsByType<Character>(FindObjectsSortMode.None))
-        {
-            if (character == player || character.m_hideHud || m_huds.ContainsKey(character) || player == null ||
-                Vector3.Distance(character.transform.position, player.transform.position) > 10f) continue;
-            var gui = new GameObject("EnemyHud " + character.name);
-            gui.transform.SetParent(transform, false);
-            m_huds.Add(character, new HudData { m_character = character, m_gui = gui });
-        }
-        foreach (var pair in m_huds.ToList())
-        {
-            if (pair.Value.m_character != null && !pair.Value.m_character.m_hideHud) continue;
-            Destroy(pair.Value.m_gui);
-            m_huds.Remove(pair.Key);
-        }
-    }
-
-    void OnGUI()
-    {
-        float y = 60f;
-        foreach (HudData hud in m_huds.Values)
-        {
-            if (hud.m_character == null) continue;
-            GUI.Label(new Rect(Screen.width / 2f - 100f, y, 200f, 22f), hud.m_character.GetHoverName());
-            y += 22f;
-        }
-    }
 }
 
 // A trader's wares: what, how many, for how many coins.

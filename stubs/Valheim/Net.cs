@@ -80,7 +80,6 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     static bool m_ghostInit;
     ZDO m_zdo;
-    bool m_ghost;
 
     public static void StartGhostInit() => m_ghostInit = true;
     public static void FinishGhostInit() => m_ghostInit = false;
@@ -102,7 +101,6 @@ public class ZNetView : MonoBehaviour
             {
                 // A ghost keeps its data to itself: not saved, not in the scene.
                 ZDOMan.instance.DestroyZDO(m_zdo);
-                m_ghost = true;
                 return;
             }
         }
@@ -111,7 +109,7 @@ public class ZNetView : MonoBehaviour
 
     void OnDestroy()
     {
-        if (m_zdo != null && !m_ghost && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
+        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
     }
 
     public bool IsValid() => m_zdo != null;
