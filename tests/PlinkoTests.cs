@@ -1,0 +1,111 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using BRATAVIK.Huskarl;
+using UnityEngine;
+using Xunit;
+
+namespace Huskarl.Tests
+{
+    // The Plinko bench through the plug-in, and the round's rules that what is seen is what is paid.
+    public class PlinkoTests
+    {
+        static int Count(Symbol symbol) => Payout.CountOf(Player.m_localPlayer, symbol);
+
+        static void ClickChute(int chute)
+        {
+            var tag = StandIn.Screen.First(c => c.Kind == "Label" && c.Text == chute.ToString());
+            GameHost.Click(tag.Rect.center.x, tag.Rect.center.y);
+        }
+
+        [Fact]
+        public void BuyDropAndThePackIsPaidTheHaulListed()
+        {
+            Harness.Start();
+            GameHost.Command("huskarl_spawn Dverger Bjorn");
+            GameHost.Click(5f, 5f);
+            GameHost.Command("huskarl_role gambler");
+            GameHost.Key(KeyCode.F6);
+            foreach (string button in new[] { "Bjorn", "Role", "Plinko", "Close" }) Assert.True(GameHost.Click(button), button);
+            GameHost.Wait(0.1f);
+            GameHost.Use();
+            GameHost.Wait(0.1f);
+            Assert.NotNull(StandIn.Find("P L I N K O"));
+
+            int[] before = Enumerable.Range(0, 7).Select(s => Count((Symbol)s)).ToArray();
+            Assert.True(GameHost.Click("Buy 5 Balls   20 Gold"));
+            GameHost.Wait(0.1f);
+            Assert.Equal(before[0] - 20, Count(Symbol.Coin));
+            Assert.NotNull(StandIn.Find("5 of 5"));
+
+            // Aimed at the third chute, three dropped there; a double click aims the seventh and drops.
+            ClickChute(3);
+            for (int i = 0; i < 3; i++) GameHost.Click("DROP");
+            ClickChute(7);
+            ClickChute(7);
+            GameHost.Wait(0.1f);
+            Assert.NotNull(StandIn.Find("1 of 5"));
+            GameHost.Click("DROP");
+            GameHost.Wait(20f);
+
+            // Every row of the haul is in the pack, and nothing else came.
+            var rows = StandIn.Screen.Select(c => Regex.Match(c.Text ?? "", @"^(\d+) (\w+), (Common|Fine|Rare|Fabled)$")).Where(m => m.Success).ToList();
+            Assert.NotEmpty(rows);
+            for (int s = 0; s < 7; s++)
+            {
+                string name = s == 0 ? "gold" : Slots.Name((Symbol)s);
+                int won = rows.Where(m => m.Groups[2].Value == name).Sum(m => int.Parse(m.Groups[1].Value));
+                Assert.Equal(before[s] - (s == 0 ? 20 : 0) + won, Count((Symbol)s));
+            }
+            Assert.NotNull(StandIn.Find("0 of 5"));
+
+            // The coins go between the click and the buy: the bench says so and takes nothing.
+            Assert.True(GameHost.Click("Buy 5 Balls"));
+            Payout.TakeOf(Player.m_localPlayer, Symbol.Coin, Count(Symbol.Coin) - 10);
+            GameHost.Wait(0.1f);
+            Assert.NotNull(StandIn.Find("Could not take the stake. Nothing was spent."));
+            Assert.Equal(10, Count(Symbol.Coin));
+            Assert.NotNull(StandIn.Find("0 of 5"));
+            // Short of the price, the buy is not offered.
+            Assert.DoesNotContain(StandIn.Screen, c => c.Kind == "Button" && c.Text.StartsWith("Buy"));
+        }
+
+        [Fact]
+        public void ShowingIsFixedBySeedBucketAndTurnAndTurnsOver()
+        {
+            var round = new PlinkoRound(12345);
+            var again = new PlinkoRound(12345);
+            for (int bucket = 0; bucket < PlinkoSim.Buckets; bucket++)
+            {
+                Assert.Equal(round.Showing(bucket, 7), round.Showing(bucket, 7));
+                Assert.Equal(round.Showing(bucket, 7), again.Showing(bucket, 7));
+                Assert.Contains(Enumerable.Range(8, 20), turn => !round.Showing(bucket, turn).Equals(round.Showing(bucket, 7)));
+            }
+        }
+
+        [Fact]
+        public void LandPaysWhatIsShownAndOnlyACountedBallHoldsTheBucket()
+        {
+            var round = new PlinkoRound(99);
+            Face shown = round.Showing(2, 40);
+            Assert.Equal(shown, round.Land(2, 40, counts: false));
+            Assert.False(round.IsFrozen(2));
+            Assert.Equal(shown, round.Land(2, 40, counts: true));
+            Assert.True(round.IsFrozen(2));
+            Assert.Equal(shown, round.Showing(2, 41));
+            Assert.Equal(shown, round.Land(2, 900, counts: true));
+            Assert.False(round.IsFrozen(3));
+
+            // A rain ball on the rain is paid what lies under it, and holds nothing; a counted one
+            // holds the bucket on the rain.
+            int turn = Enumerable.Range(0, 5000).First(t => round.Showing(5, t).Cascade);
+            Face rain = round.Showing(5, turn);
+            Face under = round.Land(5, turn, counts: false);
+            Assert.False(under.Cascade);
+            Assert.Equal((rain.Symbol, rain.Gold, rain.Items, rain.Rarity), (under.Symbol, under.Gold, under.Items, under.Rarity));
+            Assert.False(round.IsFrozen(5));
+            Assert.True(round.Land(5, turn, counts: true).Cascade);
+            Assert.False(round.Land(5, turn + 1, counts: false).Cascade);
+            Assert.True(round.Showing(5, turn + 1).Cascade);
+        }
+    }
+}
