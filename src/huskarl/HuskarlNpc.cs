@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace BRATAVIK.Huskarl
 {
-    internal sealed class HuskarlNpc : MonoBehaviour, Interactable, Hoverable
+    internal sealed class HuskarlNpc : MonoBehaviour, Interactable
     {
         private ZNetView _nview;
         private float _nextHold;
@@ -298,7 +298,20 @@ namespace BRATAVIK.Huskarl
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
-        public string GetHoverText() { return HoverText(); }
-        public string GetHoverName() { return NpcName; }
+    }
+
+    // The game asks the Character for its hover text; an NPC answers with HoverText.
+    [HarmonyLib.HarmonyPatch(typeof(Character), nameof(Character.GetHoverText))]
+    internal static class Character_GetHoverText_Patch
+    {
+        private static void Postfix(Character __instance, ref string __result)
+        {
+            try
+            {
+                var npc = __instance.GetComponent<HuskarlNpc>();
+                if (npc != null) { __result = npc.HoverText(); }
+            }
+            catch (Exception error) { Safety.Failed("Character.GetHoverText", error); }
+        }
     }
 }
