@@ -20,14 +20,12 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(' ');
         }
@@ -132,19 +130,20 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-// The crosshair: the hover text of what the local player looks at.
+// The crosshair: the hover text of what the local player looks at (the first of its Hoverables that
+// has any).
 public class Hud : MonoBehaviour
 {
     void OnGUI()
     {
         GameObject hover = Player.m_localPlayer == null ? null : Player.m_localPlayer.GetHoverObject();
-        Hoverable hoverable = hover == null ? null : hover.GetComponentInParent<Hoverable>();
-        string text = hoverable == null ? "" : hoverable.GetHoverText();
-        if (text.Length > 0) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
+        if (hover == null) return;
+        string text = hover.GetComponentsInParent<Hoverable>().Select(h => h.GetHoverText()).FirstOrDefault(t => t.Length > 0);
+        if (text != null) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
     }
 }
 
-// The nameplates over the characters near the player that show one.
+// The nameplates over characters, by character. The stand-in draws none, so the table stays empty.
 public class EnemyHud : MonoBehaviour
 {
     public class HudData
@@ -158,36 +157,6 @@ public class EnemyHud : MonoBehaviour
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-
-    void LateUpdate()
-    {
-        Player player = Player.m_localPlayer;
-        foreach (Character character in FindObjectsByType<Character>(FindObjectsSortMode.None))
-        {
-            if (character == player || character.m_hideHud || m_huds.ContainsKey(character) || player == null ||
-                Vector3.Distance(character.transform.position, player.transform.position) > 10f) continue;
-            var gui = new GameObject("EnemyHud " + character.name);
-            gui.transform.SetParent(transform, false);
-            m_huds.Add(character, new HudData { m_character = character, m_gui = gui });
-        }
-        foreach (var pair in m_huds.ToList())
-        {
-            if (pair.Value.m_character != null && !pair.Value.m_character.m_hideHud) continue;
-            Destroy(pair.Value.m_gui);
-            m_huds.Remove(pair.Key);
-        }
-    }
-
-    void OnGUI()
-    {
-        float y = 60f;
-        foreach (HudData hud in m_huds.Values)
-        {
-            if (hud.m_character == null) continue;
-            GUI.Label(new Rect(Screen.width / 2f - 100f, y, 200f, 22f), hud.m_character.GetHoverName());
-            y += 22f;
-        }
-    }
 }
 
 // A trader's wares: what, how many, for how many coins.
@@ -274,11 +243,15 @@ public static class ZCursor
     public static void SetVisible(bool visible) => Cursor.visible = visible;
 }
 
-// Follows the player from behind (the scroll wheel sets how far) and holds the cursor while the game
-// has the mouse.
+// Follows the player from behind (the scroll wheel sets how far), looking at the ground two metres
+// ahead of them where they aim, and holds the cursor while the game has the mouse.
 public class GameCamera : MonoBehaviour
 {
+    public static GameCamera instance;
     public float m_distance = 4f;
+
+    void Awake() => instance = this;
+    void OnDestroy() { if (instance == this) instance = null; }
 
     void LateUpdate()
     {
@@ -286,8 +259,8 @@ public class GameCamera : MonoBehaviour
         if (player == null) return;
         var controller = player.GetComponent<PlayerController>();
         if (controller != null && controller.TakeInput(true)) m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
-        transform.rotation = player.transform.rotation;
         transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * m_distance;
+        transform.LookAt(player.transform.position + player.transform.forward * 2f);
         bool free = Terminal.IsVisible() || StoreGui.IsVisible();
         ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         ZCursor.SetVisible(free);

@@ -80,7 +80,6 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     static bool m_ghostInit;
     ZDO m_zdo;
-    bool m_ghost;
 
     public static void StartGhostInit() => m_ghostInit = true;
     public static void FinishGhostInit() => m_ghostInit = false;
@@ -102,7 +101,6 @@ public class ZNetView : MonoBehaviour
             {
                 // A ghost keeps its data to itself: not saved, not in the scene.
                 ZDOMan.instance.DestroyZDO(m_zdo);
-                m_ghost = true;
                 return;
             }
         }
@@ -111,7 +109,7 @@ public class ZNetView : MonoBehaviour
 
     void OnDestroy()
     {
-        if (m_zdo != null && !m_ghost && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
+        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
     }
 
     public bool IsValid() => m_zdo != null;
@@ -198,8 +196,8 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => 4211L;
 }
 
-// Named messages routed to a peer. A message to this machine (or to everybody) is handled here; one
-// to another peer goes to the host, which keeps it in GameHost.Sent.
+// Named messages routed to a peer. One to this machine (or to everybody) is handled here by its
+// registered handler; one to another peer goes to the host, which keeps it in GameHost.Sent.
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -215,11 +213,8 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var package = (ZPackage)parameters[0];
-        if (targetPeerID == ZDOMan.GetSessionID() || targetPeerID == Everybody)
-        {
-            if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), new ZPackage(package.GetArray()));
-        }
-        if (targetPeerID != ZDOMan.GetSessionID()) GameHost.Send(targetPeerID, methodName, package);
+        if (targetPeerID != ZDOMan.GetSessionID() && targetPeerID != Everybody) GameHost.Send(targetPeerID, methodName, package);
+        else if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), new ZPackage(package.GetArray()));
     }
 }
 
