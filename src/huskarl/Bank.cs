@@ -234,7 +234,7 @@ namespace BRATAVIK.Huskarl
         }
 
         // Removes free items of this kind and reports how many left the pack.
-        private static int Take(Player player, Currency currency, int count)
+        internal static int Take(Player player, Currency currency, int count)
         {
             Inventory inventory = player.GetInventory();
             if (inventory == null) return 0;
