@@ -50,7 +50,7 @@ namespace Huskarl.Tests
                     GameHost.Key(KeyCode.F6);
                     GameHost.Wait(0.5f);
                 });
-                Assert.Single(log.Split('\n').Where(line => line.Contains("no graphics device")));
+                Assert.Single(log.Split('\n'), line => line.Contains("no graphics device"));
                 Assert.Null(StandIn.Find("NPCs"));
                 HuskarlNpc npc = Object.FindObjectsByType<HuskarlNpc>(FindObjectsSortMode.None).Single();
                 Assert.Null(npc.GetComponent<BaseAI>());

@@ -102,9 +102,11 @@ public static class GameHost
         for (int frames = Mathf.Max(1, Mathf.RoundToInt(seconds * 60f)); frames > 0; frames--) StandIn.Step();
     }
 
+    // Each input gets the frame it arrives in and the next one, where what it queued is done.
     public static void Key(KeyCode key)
     {
         StandIn.PressKey(key);
+        StandIn.Step();
         StandIn.Step();
     }
 
@@ -121,11 +123,13 @@ public static class GameHost
     {
         StandIn.Click(new Vector2(x, y));
         StandIn.Step();
+        StandIn.Step();
     }
 
     public static void Type(string text)
     {
         StandIn.Type(text);
+        StandIn.Step();
         StandIn.Step();
     }
 

@@ -130,16 +130,15 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-// The crosshair: the hover text of what the local player looks at (the first of its Hoverables that
-// has any).
+// The crosshair: the hover text of what the local player looks at (its first Hoverable).
 public class Hud : MonoBehaviour
 {
     void OnGUI()
     {
         GameObject hover = Player.m_localPlayer == null ? null : Player.m_localPlayer.GetHoverObject();
         if (hover == null) return;
-        string text = hover.GetComponentsInParent<Hoverable>().Select(h => h.GetHoverText()).FirstOrDefault(t => t.Length > 0);
-        if (text != null) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
+        string text = hover.GetComponentInParent<Hoverable>()?.GetHoverText();
+        if (!string.IsNullOrEmpty(text)) GUI.Label(new Rect(Screen.width / 2f - 200f, Screen.height / 2f + 30f, 400f, 60f), text);
     }
 }
 

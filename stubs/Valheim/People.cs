@@ -42,6 +42,7 @@ public class Character : MonoBehaviour, Hoverable
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir.normalized;
     public bool IsDead() => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => "";
 
     public virtual string GetHoverName()
