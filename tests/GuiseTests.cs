@@ -78,6 +78,15 @@ namespace Huskarl.Tests
             Assert.Equal("SwordBronze".GetStableHashCode(), Preview.Subject.m_currentRightItemHash);
             Assert.True(Glows(Preview.Subject.m_rightItemInstance));
 
+            // A borrowed effect sits below the built-ins: page the list down and pick it.
+            StandIn.Control bar = StandIn.Screen.First(c => c.Kind == "Scrollbar");
+            GameHost.Click(bar.Rect.center.x, bar.Rect.yMax - 2f);
+            Assert.True(GameHost.Click("Flamebrand"));
+            GameHost.Wait(0.6f);
+            Assert.Equal("SwordDyrnwyn", sword.m_customData[Guise.EffectKey]);
+            Assert.Equal("SwordDyrnwyn", player.GetComponent<ZNetView>().GetZDO().GetString(RightFx, ""));
+            Assert.True(Glows(vis.m_rightItemInstance));
+
             Assert.True(GameHost.Click("Leather helmet"));
             GameHost.Wait(0.6f);
             ClickLast("Bronze helmet");

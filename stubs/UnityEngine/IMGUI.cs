@@ -242,9 +242,24 @@ namespace UnityEngine
 
         public static void BeginGroup(Rect r) => s_groups.Push((Offset + r.position, Shown(r)));
         public static void EndGroup() => s_groups.Pop();
-        // Nothing scrolls it here: the position given is kept.
+        // A view taller than its rect gets a scrollbar at its right edge: a MouseDown on the track
+        // below or above the thumb scrolls a page down or up, as IMGUI does.
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
+            float room = viewRect.height - position.height;
+            if (room > 0)
+            {
+                var d = Record("Scrollbar", new Rect(position.xMax - 15f, position.y, 15f, position.height), "", true);
+                if (Aimed(d, EventType.MouseDown))
+                {
+                    float thumb = position.y + position.height * scrollPosition.y / viewRect.height;
+                    float y = Event.current.mousePosition.y;
+                    if (y > thumb + position.height * position.height / viewRect.height) scrollPosition.y += position.height;
+                    else if (y < thumb) scrollPosition.y -= position.height;
+                    scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0f, room);
+                    Event.current.Use();
+                }
+            }
             s_groups.Push((Offset + position.position - scrollPosition - viewRect.position, Shown(position)));
             return scrollPosition;
         }

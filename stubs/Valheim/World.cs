@@ -47,10 +47,10 @@ public static class World
 
         // The two effect donors: their attach carries a particle system (and the torch a light).
         GameObject dyrnwyn = Item("SwordDyrnwyn", "item_sword_dyrnwyn", "Dyrnwyn", ItemType.OneHandedWeapon, anim: AnimationState.OneHanded, blade: 1.1f);
-        Child(dyrnwyn.transform.Find("attach").gameObject, "flames").AddComponent<ParticleSystem>();
+        Child(dyrnwyn.transform.Find("attach").gameObject, "flames").AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Additive"));
         GameObject torch = Item("Torch", "item_torch", "Torch", ItemType.Torch, skill: Skills.SkillType.Clubs, anim: AnimationState.Torch, blade: 0.6f);
         GameObject fire = Child(torch.transform.Find("attach").gameObject, "fire");
-        fire.AddComponent<ParticleSystem>();
+        fire.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit"));
         fire.AddComponent<Light>();
         db.m_items.Add(dyrnwyn);
         db.m_items.Add(torch);
