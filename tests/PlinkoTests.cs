@@ -58,8 +58,9 @@ namespace Huskarl.Tests
             }
             Assert.NotNull(StandIn.Find("0 of 5"));
 
-            // The coins go between the click and the buy: the bench says so and takes nothing.
-            Assert.True(GameHost.Click("Buy 5 Balls"));
+            // The coins go in the frame between the click and the buy: the bench says so and takes nothing.
+            StandIn.Click(StandIn.Find("Buy 5 Balls").Rect.center);
+            StandIn.Step();
             Payout.TakeOf(Player.m_localPlayer, Symbol.Coin, Count(Symbol.Coin) - 10);
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("Could not take the stake. Nothing was spent."));
