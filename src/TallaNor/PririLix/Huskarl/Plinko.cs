@@ -76,8 +76,8 @@ namespace BRATAVIK.Huskarl
 
         // Rarity weights by distance from the centre bucket. The middle shows Common and Fine almost
         // always; the rarer faces are out towards the walls. With the boosts and the rain, a stake
-        // comes back about 1.8 times over in worth, two thirds of the gold as gold: about three gold
-        // of runes for each gold lost, as at the slot machine.
+        // comes back about 1.8 times over in worth, with two thirds of the stake in coins: about three
+        // gold of runes for each gold lost, as at the slot machine.
         private static readonly int[][] RarityWeight =
         {
             new[] { 90, 10, 0, 0 },
