@@ -27,7 +27,7 @@ namespace BRATAVIK.Huskarl
         private const float WallThickness = 2.4f;
         private const int Columns = 9;
 
-        private const int BallsPerStake = 5;
+        internal const int BallsPerStake = 5;
         private const int CascadeWaves = 5;
         private const float WaveSeconds = 1f;
         private const float RerollSeconds = 0.34f;

@@ -68,9 +68,6 @@ namespace BRATAVIK.Huskarl
     /// </summary>
     internal sealed class PlinkoRound
     {
-        // As the bench sells them: the stake buys five balls.
-        private const int BallsPerStake = 5;
-
         // A bucket shows the rain about one turn in this many.
         private const int CascadeOdds = 400;
 
@@ -95,7 +92,7 @@ namespace BRATAVIK.Huskarl
         {
             _seed = seed;
             // One ball's share of the stake, in gold.
-            _ball = Math.Max(1, ConfigSync.Stake) / (double)BallsPerStake;
+            _ball = Math.Max(1, ConfigSync.Stake) / (double)PlinkoPanel.BallsPerStake;
         }
 
         internal bool IsFrozen(int bucket)
