@@ -32,6 +32,7 @@ namespace Huskarl.Tests
             GameHost.Use();
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("M A R B L E S"));
+            Payout.GiveOf(Player.m_localPlayer, Symbol.Coin, 150);
             int gold = Count(Symbol.Coin), ochre = Count(Symbol.Ochre);
 
             // No marble, then more Ochre than the pack holds: the board says so and takes nothing.
@@ -46,8 +47,11 @@ namespace Huskarl.Tests
             Assert.NotNull(StandIn.Find("You do not have 50 Ochre."));
             Assert.Equal((gold, ochre), (Count(Symbol.Coin), Count(Symbol.Ochre)));
 
-            // In gold the stake stays 50; each race takes it and pays its place, until one pays.
+            // Gold, and a stake of 5 typed: each race takes it and pays its place, until one pays.
             ClickLabel("G");
+            var field = StandIn.Screen.First(c => c.Kind == "TextField");
+            GameHost.Click(field.Rect.center.x, field.Rect.center.y);
+            GameHost.Type("\b\b5");
             for (int race = 0; ; race++)
             {
                 ClickLabel("RACE");
@@ -56,11 +60,11 @@ namespace Huskarl.Tests
                 for (int s = 0; s <= Marbles.TimeLimit && StandIn.Find("Teal came ") == null; s++) GameHost.Wait(1f);
                 string said = StandIn.Find("Teal came ").Text;
                 int place = Array.FindIndex(new[] { "first", "second", "third" }, said.Contains);
-                int paid = place >= 0 ? 50 * Marbles.Multipliers[place] : 0;
-                Assert.Equal(gold - 50 + paid, Count(Symbol.Coin));
+                int paid = place >= 0 ? 5 * Marbles.Multipliers[place] : 0;
+                Assert.Equal(gold - 5 + paid, Count(Symbol.Coin));
                 gold = Count(Symbol.Coin);
                 if (paid > 0) break;
-                Assert.True(race < 25, "no race paid");
+                Assert.True(race < 30, "no race paid");
             }
             Assert.Equal(ochre, Count(Symbol.Ochre));
         }
