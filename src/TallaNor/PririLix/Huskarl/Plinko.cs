@@ -68,16 +68,13 @@ namespace BRATAVIK.Huskarl
     /// </summary>
     internal sealed class PlinkoRound
     {
-        // As the bench sells them: the stake buys five balls.
-        private const int BallsPerStake = 5;
-
         // A bucket shows the rain about one turn in this many.
         private const int CascadeOdds = 400;
 
         // Rarity weights by distance from the centre bucket. The middle shows Common and Fine almost
         // always; the rarer faces are out towards the walls. With the boosts and the rain, a stake
-        // comes back about 1.8 times over in worth, two thirds of the gold as gold: about three gold
-        // of runes for each gold lost, as at the slot machine.
+        // comes back about 1.8 times over in worth, with two thirds of the stake in coins: about three
+        // gold of runes for each gold lost, as at the slot machine.
         private static readonly int[][] RarityWeight =
         {
             new[] { 90, 10, 0, 0 },
@@ -95,7 +92,7 @@ namespace BRATAVIK.Huskarl
         {
             _seed = seed;
             // One ball's share of the stake, in gold.
-            _ball = Math.Max(1, ConfigSync.Stake) / (double)BallsPerStake;
+            _ball = Math.Max(1, ConfigSync.Stake) / (double)PlinkoPanel.BallsPerStake;
         }
 
         internal bool IsFrozen(int bucket)
