@@ -43,21 +43,22 @@ namespace BRATAVIK.Huskarl
         private static AudioClip _jackpot;
         private static AudioClip _nothing;
 
-        internal static void Tick() => Play(_tick, 0.35f);
-        internal static void ReelStop() => Play(_clunk, 0.7f);
-        internal static void Lever() => Play(_lever, 0.8f);
-        internal static void SmallWin() => Play(_small, 0.6f);
-        internal static void Win() => Play(_win, 0.8f);
-        internal static void Jackpot() => Play(_jackpot, 1f);
-        internal static void NoWin() => Play(_nothing, 0.45f);
+        internal static void Tick() => Play(() => _tick, 0.35f);
+        internal static void ReelStop() => Play(() => _clunk, 0.7f);
+        internal static void Lever() => Play(() => _lever, 0.8f);
+        internal static void SmallWin() => Play(() => _small, 0.6f);
+        internal static void Win() => Play(() => _win, 0.8f);
+        internal static void Jackpot() => Play(() => _jackpot, 1f);
+        internal static void NoWin() => Play(() => _nothing, 0.45f);
 
-        private static void Play(AudioClip clip, float volume)
+        private static void Play(Func<AudioClip> sound, float volume)
         {
             try
             {
                 if (!Client.HasUi) return;
                 if (!HuskarlPlugin.SlotSounds.Value) return;
                 Build();
+                AudioClip clip = sound();
                 if (clip == null || _source == null) return;
                 _source.PlayOneShot(clip, Mathf.Clamp01(volume * HuskarlPlugin.SlotVolume.Value));
             }
