@@ -32,11 +32,7 @@ namespace Huskarl.Tests
             Harness.Start();
             Player player = Player.m_localPlayer;
             int coins = Payout.Gold(player);
-            GameHost.Command("huskarl_spawn Dverger Bjorn");
-            GameHost.Click(960f, 700f);
-            GameHost.Command("huskarl_role banker");
-            GameHost.Use();
-            GameHost.Wait(0.1f);
+            Harness.OpenNpc("banker");
 
             Press("10");
             Press("Deposit");

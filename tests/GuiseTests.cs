@@ -27,14 +27,6 @@ namespace Huskarl.Tests
             GameHost.Click(row.Rect.center.x, row.Rect.center.y);
         }
 
-        static void OpenTable()
-        {
-            GameHost.Command("huskarl_spawn Dverger Ylva");
-            GameHost.Click(5f, 5f);
-            GameHost.Command("huskarl_role guise");
-            GameHost.Use();
-            GameHost.Wait(0.6f);
-        }
 
         [Fact]
         public void FxDumpCountsTheDonorsOnTheConsoleAndLogsTheirSystemsAndTheNamesThatMatchedNothing()
@@ -59,7 +51,7 @@ namespace Huskarl.Tests
         public void GuiseTableGivesGearALookAndAnEffectWornByThePlayerAndTheMannequinUntilReset()
         {
             Harness.Start();
-            OpenTable();
+            Harness.OpenNpc("guise", settle: 0.6f);
             Player player = Player.m_localPlayer;
             VisEquipment vis = player.GetVisEquipment();
             ItemDrop.ItemData sword = Gear("SwordIron"), helmet = Gear("HelmetLeather");
@@ -134,7 +126,7 @@ namespace Huskarl.Tests
         public void OnlyWornPiecesCanBeHiddenAndAHiddenOneLeavesItsSlotEmpty()
         {
             Harness.Start();
-            OpenTable();
+            Harness.OpenNpc("guise", settle: 0.6f);
             Assert.True(GameHost.Click("Iron sword"));
             GameHost.Wait(0.6f);
             Assert.Null(StandIn.Find("Hidden"));

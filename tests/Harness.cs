@@ -22,6 +22,22 @@ namespace Huskarl.Tests
             GameHost.StartWorld(server);
         }
 
+        // An NPC set down ahead and given the role (and, through the panel, the game), then used.
+        internal static void OpenNpc(string role, string game = null, float settle = 0.1f)
+        {
+            GameHost.Command("huskarl_spawn Dverger Bjorn");
+            GameHost.Click(5f, 5f);
+            GameHost.Command("huskarl_role " + role);
+            if (game != null)
+            {
+                GameHost.Key(UnityEngine.KeyCode.F6);
+                foreach (string button in new[] { "Bjorn", "Role", game, "Close" }) GameHost.Click(button);
+                GameHost.Wait(0.1f);
+            }
+            GameHost.Use();
+            GameHost.Wait(settle);
+        }
+
         // What the plug-in and the game wrote to the console while the action ran.
         internal static string Capture(Action action)
         {

@@ -23,14 +23,7 @@ namespace Huskarl.Tests
         public void BackedMarbleIsPaidByThePlaceItCame()
         {
             Harness.Start();
-            GameHost.Command("huskarl_spawn Dverger Bjorn");
-            GameHost.Click(5f, 5f);
-            GameHost.Command("huskarl_role gambler");
-            GameHost.Key(KeyCode.F6);
-            foreach (string button in new[] { "Bjorn", "Role", "Marbles", "Close" }) Assert.True(GameHost.Click(button), button);
-            GameHost.Wait(0.1f);
-            GameHost.Use();
-            GameHost.Wait(0.1f);
+            Harness.OpenNpc("gambler", "Marbles");
             Assert.NotNull(StandIn.Find("M A R B L E S"));
             Payout.GiveOf(Player.m_localPlayer, Symbol.Coin, 150);
             int gold = Count(Symbol.Coin), ochre = Count(Symbol.Ochre);

@@ -21,14 +21,7 @@ namespace Huskarl.Tests
         public void BuyDropAndThePackIsPaidTheHaulListed()
         {
             Harness.Start();
-            GameHost.Command("huskarl_spawn Dverger Bjorn");
-            GameHost.Click(5f, 5f);
-            GameHost.Command("huskarl_role gambler");
-            GameHost.Key(KeyCode.F6);
-            foreach (string button in new[] { "Bjorn", "Role", "Plinko", "Close" }) Assert.True(GameHost.Click(button), button);
-            GameHost.Wait(0.1f);
-            GameHost.Use();
-            GameHost.Wait(0.1f);
+            Harness.OpenNpc("gambler", "Plinko");
             Assert.NotNull(StandIn.Find("P L I N K O"));
 
             int[] before = Enumerable.Range(0, 7).Select(s => Count((Symbol)s)).ToArray();

@@ -35,17 +35,6 @@ namespace Huskarl.Tests
             GameHost.Click(housing.Rect.center.x, housing.Rect.center.y);
         }
 
-        static void OpenMachine()
-        {
-            GameHost.Command("huskarl_spawn Dverger Bjorn");
-            GameHost.Click(5f, 5f);
-            GameHost.Command("huskarl_role gambler");
-            GameHost.Wait(0.1f);
-            GameHost.Use();
-            GameHost.Wait(0.1f);
-            Assert.NotNull(StandIn.Find("S L O T S"));
-        }
-
         [Fact]
         public void SlotsShowsTheOddsAndReloadReadsTheEditedFile()
         {
@@ -74,7 +63,8 @@ namespace Huskarl.Tests
             // Every pull is three gold: 53 gold at 1x, 200 at 5x; a bonus gives three of them free.
             File.WriteAllText(ConfigSync.Path, "version 1\nstake 100\nGold 3 1 160 0\n");
             GameHost.Command("huskarl_slots reload");
-            OpenMachine();
+            Harness.OpenNpc("gambler");
+            Assert.NotNull(StandIn.Find("S L O T S"));
             Speaker?.played.Clear();
 
             Press("500");
@@ -143,7 +133,8 @@ namespace Huskarl.Tests
             Assert.Equal("Gambling", Localization.instance.Localize("$skill_" + (int)Gambling.Skill));
             Assert.Equal(0f, skills.GetSkillLevel(Gambling.Skill));
 
-            OpenMachine();
+            Harness.OpenNpc("gambler");
+            Assert.NotNull(StandIn.Find("S L O T S"));
             Press("20");
             PullLever();
             Assert.Equal(1f, skills.GetSkillLevel(Gambling.Skill));
