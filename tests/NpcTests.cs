@@ -218,12 +218,16 @@ namespace Huskarl.Tests
             GameHost.Turn(45f);
             GameHost.Click(5f, 5f);
             GameHost.Command("huskarl_role trader");
+            Look look = Look.Default();
+            look.Helmet = "HelmetBronze";
+            Appearance.Write(Find("Bjorn").GetComponent<ZNetView>().GetZDO(), look);
 
             GameHost.Leave();
             GameHost.Join();
             GameHost.Wait(1.5f);
             HuskarlNpc npc = Find("Bjorn");
             Assert.Equal("trader", npc.Role);
+            Assert.Equal("HelmetBronze".GetStableHashCode(), npc.GetComponent<VisEquipment>().m_currentHelmetItemHash);
             Assert.True(npc.Neutralised);
             Assert.Null(npc.GetComponent<BaseAI>());
             Near(new Vector3(1.41f, 0f, 1.41f), npc.transform.position);
