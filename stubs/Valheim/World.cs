@@ -47,10 +47,10 @@ public static class World
 
         // The two effect donors: their attach carries a particle system (and the torch a light).
         GameObject dyrnwyn = Item("SwordDyrnwyn", "item_sword_dyrnwyn", "Dyrnwyn", ItemType.OneHandedWeapon, anim: AnimationState.OneHanded, blade: 1.1f);
-        Child(dyrnwyn.transform.Find("attach").gameObject, "flames").AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Additive"));
+        Child(dyrnwyn.transform.Find("attach").gameObject, "flames").AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = Sprite("Particles/Additive");
         GameObject torch = Item("Torch", "item_torch", "Torch", ItemType.Torch, skill: Skills.SkillType.Clubs, anim: AnimationState.Torch, blade: 0.6f);
         GameObject fire = Child(torch.transform.Find("attach").gameObject, "fire");
-        fire.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit"));
+        fire.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = Sprite("Particles/Standard Unlit");
         fire.AddComponent<Light>();
         db.m_items.Add(dyrnwyn);
         db.m_items.Add(torch);
@@ -95,6 +95,9 @@ public static class World
         model.AddComponent<MeshFilter>().sharedMesh = mesh;
         model.AddComponent<MeshRenderer>();
     }
+
+    // A particle material with a blank sprite, as the donors' art is not here.
+    static Material Sprite(string shader) => new Material(Shader.Find(shader)) { mainTexture = new Texture2D(8, 8, TextureFormat.RGBA32, false) };
 
     // An item prefab; a held one has an "attach" child with its model, as the game's do.
     static GameObject Item(string prefab, string word, string english, ItemType type, int stack = 1, int value = 0,
