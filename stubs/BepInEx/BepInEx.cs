@@ -42,15 +42,14 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public BepInPlugin Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
-            Info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), Info);
-            Logger = new ManualLogSource(Info.Name);
+            var info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), info);
+            Logger = new ManualLogSource(info.Name);
         }
     }
 }

@@ -9,8 +9,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
-
         public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
         {
             var loaded = new List<BaseUnityPlugin>();
@@ -23,7 +21,6 @@ namespace BepInEx.Bootstrap
                 UnityEngine.Object.DontDestroyOnLoad(host);
                 loaded.Add((BaseUnityPlugin)host.AddComponent(type));
             }
-            Plugins.AddRange(loaded);
             return loaded;
         }
     }

@@ -117,8 +117,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public string ConfigFilePath => _path;
-
         public ConfigFile(string path, BepInPlugin owner)
         {
             _path = path;
@@ -159,8 +157,8 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            text.AppendLine("## Settings file was created by plugin " + _owner?.Name + " v" + _owner?.Version);
-            text.AppendLine("## Plugin GUID: " + _owner?.GUID);
+            text.AppendLine("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version);
+            text.AppendLine("## Plugin GUID: " + _owner.GUID);
             foreach (var group in _entries.GroupBy(entry => entry.Section))
             {
                 text.AppendLine().AppendLine("[" + group.Key + "]");
