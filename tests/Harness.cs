@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Bootstrap;
 using BRATAVIK.Huskarl;
 
@@ -37,6 +38,16 @@ namespace Huskarl.Tests
             GameHost.Use();
             GameHost.Wait(settle);
         }
+
+        // Clicks the first label drawn with exactly this text (a board's marble, chute or RACE plate).
+        internal static void ClickLabel(string text)
+        {
+            var label = UnityEngine.StandIn.Screen.First(c => c.Kind == "Label" && c.Text == text);
+            GameHost.Click(label.Rect.center.x, label.Rect.center.y);
+        }
+
+        // How much of a game's currency the local player's pack holds.
+        internal static int Count(Symbol symbol) => Payout.CountOf(Player.m_localPlayer, symbol);
 
         // What the plug-in and the game wrote to the console while the action ran.
         internal static string Capture(Action action)

@@ -11,14 +11,6 @@ namespace Huskarl.Tests
     // is the running order's, and the place is what is paid.
     public class MarblesTests
     {
-        static int Count(Symbol symbol) => Payout.CountOf(Player.m_localPlayer, symbol);
-
-        static void ClickLabel(string text)
-        {
-            var label = StandIn.Screen.First(c => c.Kind == "Label" && c.Text == text);
-            GameHost.Click(label.Rect.center.x, label.Rect.center.y);
-        }
-
         [Fact]
         public void BackedMarbleIsPaidByThePlaceItCame()
         {
@@ -26,40 +18,40 @@ namespace Huskarl.Tests
             Harness.OpenNpc("gambler", "Marbles");
             Assert.NotNull(StandIn.Find("M A R B L E S"));
             Payout.GiveOf(Player.m_localPlayer, Symbol.Coin, 150);
-            int gold = Count(Symbol.Coin), ochre = Count(Symbol.Ochre);
+            int gold = Harness.Count(Symbol.Coin), ochre = Harness.Count(Symbol.Ochre);
 
             // No marble, then more Ochre than the pack holds: the board says so and takes nothing.
-            ClickLabel("RACE");
+            Harness.ClickLabel("RACE");
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("Pick a marble first."));
-            ClickLabel("Teal");
-            ClickLabel("O");
+            Harness.ClickLabel("Teal");
+            Harness.ClickLabel("O");
             Assert.True(GameHost.Click("Max"));
-            ClickLabel("RACE");
+            Harness.ClickLabel("RACE");
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("You do not have 50 Ochre."));
-            Assert.Equal((gold, ochre), (Count(Symbol.Coin), Count(Symbol.Ochre)));
+            Assert.Equal((gold, ochre), (Harness.Count(Symbol.Coin), Harness.Count(Symbol.Ochre)));
 
             // Gold, and a stake of 5 typed: each race takes it and pays its place, until one pays.
-            ClickLabel("G");
+            Harness.ClickLabel("G");
             var field = StandIn.Screen.First(c => c.Kind == "TextField");
             GameHost.Click(field.Rect.center.x, field.Rect.center.y);
             GameHost.Type("\b\b5");
             for (int race = 0; ; race++)
             {
-                ClickLabel("RACE");
+                Harness.ClickLabel("RACE");
                 GameHost.Wait(0.1f);
                 Assert.NotNull(StandIn.Find("Running"));
                 for (int s = 0; s <= Marbles.TimeLimit && StandIn.Find("Teal came ") == null; s++) GameHost.Wait(1f);
                 string said = StandIn.Find("Teal came ").Text;
                 int place = Array.FindIndex(new[] { "first", "second", "third" }, said.Contains);
                 int paid = place >= 0 ? 5 * Marbles.Multipliers[place] : 0;
-                Assert.Equal(gold - 5 + paid, Count(Symbol.Coin));
-                gold = Count(Symbol.Coin);
+                Assert.Equal(gold - 5 + paid, Harness.Count(Symbol.Coin));
+                gold = Harness.Count(Symbol.Coin);
                 if (paid > 0) break;
                 Assert.True(race < 30, "no race paid");
             }
-            Assert.Equal(ochre, Count(Symbol.Ochre));
+            Assert.Equal(ochre, Harness.Count(Symbol.Ochre));
         }
 
         [Fact]

@@ -9,14 +9,6 @@ namespace Huskarl.Tests
     // The Plinko bench through the plug-in, and the round's rules that what is seen is what is paid.
     public class PlinkoTests
     {
-        static int Count(Symbol symbol) => Payout.CountOf(Player.m_localPlayer, symbol);
-
-        static void ClickChute(int chute)
-        {
-            var tag = StandIn.Screen.First(c => c.Kind == "Label" && c.Text == chute.ToString());
-            GameHost.Click(tag.Rect.center.x, tag.Rect.center.y);
-        }
-
         [Fact]
         public void BuyDropAndThePackIsPaidTheHaulListed()
         {
@@ -24,17 +16,17 @@ namespace Huskarl.Tests
             Harness.OpenNpc("gambler", "Plinko");
             Assert.NotNull(StandIn.Find("P L I N K O"));
 
-            int[] before = Enumerable.Range(0, 7).Select(s => Count((Symbol)s)).ToArray();
+            int[] before = Enumerable.Range(0, 7).Select(s => Harness.Count((Symbol)s)).ToArray();
             Assert.True(GameHost.Click("Buy 5 Balls   20 Gold"));
             GameHost.Wait(0.1f);
-            Assert.Equal(before[0] - 20, Count(Symbol.Coin));
+            Assert.Equal(before[0] - 20, Harness.Count(Symbol.Coin));
             Assert.NotNull(StandIn.Find("5 of 5"));
 
             // Aimed at the third chute, three dropped there; a double click aims the seventh and drops.
-            ClickChute(3);
+            Harness.ClickLabel("3");
             for (int i = 0; i < 3; i++) GameHost.Click("DROP");
-            ClickChute(7);
-            ClickChute(7);
+            Harness.ClickLabel("7");
+            Harness.ClickLabel("7");
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("1 of 5"));
             GameHost.Click("DROP");
@@ -47,17 +39,17 @@ namespace Huskarl.Tests
             {
                 string name = s == 0 ? "gold" : Slots.Name((Symbol)s);
                 int won = rows.Where(m => m.Groups[2].Value == name).Sum(m => int.Parse(m.Groups[1].Value));
-                Assert.Equal(before[s] - (s == 0 ? 20 : 0) + won, Count((Symbol)s));
+                Assert.Equal(before[s] - (s == 0 ? 20 : 0) + won, Harness.Count((Symbol)s));
             }
             Assert.NotNull(StandIn.Find("0 of 5"));
 
             // The coins go in the frame between the click and the buy: the bench says so and takes nothing.
             StandIn.Click(StandIn.Find("Buy 5 Balls").Rect.center);
             StandIn.Step();
-            Payout.TakeOf(Player.m_localPlayer, Symbol.Coin, Count(Symbol.Coin) - 10);
+            Payout.TakeOf(Player.m_localPlayer, Symbol.Coin, Harness.Count(Symbol.Coin) - 10);
             GameHost.Wait(0.1f);
             Assert.NotNull(StandIn.Find("Could not take the stake. Nothing was spent."));
-            Assert.Equal(10, Count(Symbol.Coin));
+            Assert.Equal(10, Harness.Count(Symbol.Coin));
             Assert.NotNull(StandIn.Find("0 of 5"));
             // Short of the price, the buy is not offered.
             Assert.DoesNotContain(StandIn.Screen, c => c.Kind == "Button" && c.Text.StartsWith("Buy"));
