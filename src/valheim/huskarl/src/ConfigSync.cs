@@ -201,7 +201,8 @@ namespace BRATAVIK.Huskarl
                 string text = package.ReadString();
                 Table = Slots.FromText(text, out int cost, out string[] prefabs);
                 Stake = cost;
-                Prefabs = prefabs; Currency.Forget();
+                Prefabs = prefabs;
+                Currency.Forget();
                 FromServer = true;
                 HuskarlPlugin.Log.LogInfo($"Huskarl: the server's paytable is in force. Stake {Stake} gold.");
             }
