@@ -257,7 +257,7 @@ namespace BRATAVIK.Huskarl
             return count - remaining;
         }
 
-        private static GameObject Prefab(string prefabName)
+        internal static GameObject Prefab(string prefabName)
         {
             if (string.IsNullOrEmpty(prefabName)) return null;
             ObjectDB db = ObjectDB.instance;

@@ -32,7 +32,7 @@ namespace BRATAVIK.Huskarl
 
         internal static void GiveOf(Player player, Symbol symbol, int count)
         {
-            Give(player, Item(symbol), count);
+            Give(player, Bank.Prefab(Currency.Of(symbol)), count);
         }
 
         internal static int CountOf(Player player, Symbol symbol)
@@ -82,15 +82,10 @@ namespace BRATAVIK.Huskarl
             return Currency.Of(symbol) == Slots.PreferredPrefab[(int)symbol];
         }
 
-        private static GameObject Item(Symbol symbol)
-        {
-            return ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(Currency.Of(symbol));
-        }
-
         // The bank matches pack items by their shared name.
         private static Bank.Currency Of(Symbol symbol)
         {
-            GameObject prefab = Item(symbol);
+            GameObject prefab = Bank.Prefab(Currency.Of(symbol));
             ItemDrop drop = prefab == null ? null : prefab.GetComponent<ItemDrop>();
             return new Bank.Currency { Display = drop == null ? null : drop.m_itemData.m_shared.m_name };
         }
