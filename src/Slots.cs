@@ -406,7 +406,7 @@ namespace BRATAVIK.Huskarl
             {
                 worth += prize.Rate * Worth(prize);
             }
-            return worth / stake;
+            return worth * PrizeScaleFor(BaseMultiplier()) / stake;
         }
 
         internal static double BreakEvenRate(SlotPrize[] table, int stake)
@@ -416,7 +416,7 @@ namespace BRATAVIK.Huskarl
             double rate = 0d;
             foreach (SlotPrize prize in table)
             {
-                if (Worth(prize) >= stake) rate += prize.Rate;
+                if (Worth(prize) * PrizeScaleFor(BaseMultiplier()) >= stake) rate += prize.Rate;
             }
             return rate;
         }

@@ -43,7 +43,7 @@ namespace Huskarl.Tests
             Assert.Contains("Huskarl: 20 gold a pull (this machine's own odds), file at " + ConfigSync.Path, shown);
             Assert.Contains("  3 x Fehu          120 Fehu              1 in 62", shown);
             Assert.Contains("  anything else     1 gold                1 in 2", shown);
-            Assert.Contains("  pays back ", shown);
+            Assert.Contains("  pays back 236.8%, breaks even 1 pull in 3.5", shown);
             Assert.Contains("Stake 20 gold, 12.9% of gold comes back, 4.1 Sowilo per 1000 gold staked.", Harness.Capture(() => GameHost.Command("huskarl_slots reload")));
 
             File.WriteAllText(ConfigSync.Path, "version 1\nstake 50\nFehu 3 0.25 0 30\nGold 0 0.75 5 0\n");
@@ -52,7 +52,7 @@ namespace Huskarl.Tests
             Assert.Contains("Huskarl: 50 gold a pull", reloaded);
             Assert.Contains("  3 x Fehu          10 Fehu               1 in 4", reloaded);
             Assert.Contains("  anything else     2 gold                1 in 1", reloaded);
-            Assert.Contains("  pays back 37.5%", reloaded);
+            Assert.Contains("  pays back 12.5%", reloaded);
             Assert.DoesNotContain("x Sowilo", reloaded);
         }
 

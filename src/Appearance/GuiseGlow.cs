@@ -21,10 +21,10 @@ namespace BRATAVIK.Huskarl
         private ZNetView _nview;
 
         // VisEquipment keeps the instances it builds, one for each hand item.
-        private static readonly AccessTools.FieldRef<VisEquipment, GameObject> RightInstance =
+        internal static readonly AccessTools.FieldRef<VisEquipment, GameObject> RightInstance =
             AccessTools.FieldRefAccess<VisEquipment, GameObject>("m_rightItemInstance");
 
-        private static readonly AccessTools.FieldRef<VisEquipment, GameObject> LeftInstance =
+        internal static readonly AccessTools.FieldRef<VisEquipment, GameObject> LeftInstance =
             AccessTools.FieldRefAccess<VisEquipment, GameObject>("m_leftItemInstance");
 
         private GameObject _rightFx;

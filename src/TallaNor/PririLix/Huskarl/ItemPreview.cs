@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace BRATAVIK.Huskarl
@@ -12,13 +11,6 @@ namespace BRATAVIK.Huskarl
     /// </summary>
     internal static class ItemPreview
     {
-        // VisEquipment keeps the instances it builds, one for each hand item.
-        private static readonly AccessTools.FieldRef<VisEquipment, GameObject> RightInstance =
-            AccessTools.FieldRefAccess<VisEquipment, GameObject>("m_rightItemInstance");
-
-        private static readonly AccessTools.FieldRef<VisEquipment, GameObject> LeftInstance =
-            AccessTools.FieldRefAccess<VisEquipment, GameObject>("m_leftItemInstance");
-
         // What each slot was last dressed in, so only a change does work.
         private static readonly Dictionary<string, string> _dressed = new Dictionary<string, string>();
 
@@ -89,8 +81,8 @@ namespace BRATAVIK.Huskarl
                 GameObject host = null;
                 if (_vis != null)
                 {
-                    host = RightInstance(_vis);
-                    if (host == null) host = LeftInstance(_vis);
+                    host = GuiseGlow.RightInstance(_vis);
+                    if (host == null) host = GuiseGlow.LeftInstance(_vis);
                 }
 
                 if (effect == _effect && (object)host == _fxHost) return;
