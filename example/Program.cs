@@ -11,6 +11,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         bool client = Array.IndexOf(args, "--client") >= 0;
+        // A dedicated server is started with -nographics: it has no graphics device.
+        if (Array.IndexOf(args, "-nographics") >= 0) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
         Chainloader.LoadPlugins(typeof(BRATAVIK.Huskarl.HuskarlPlugin).Assembly);
         GameHost.StartWorld(!client);
         GameHost.Wait(0.1f);
@@ -38,7 +40,7 @@ internal static class Program
                     case "wait": GameHost.Wait(Number(rest)); break;
                     case "peer": GameHost.Peer(); break;
                     case "leave": GameHost.Leave(); break;
-                    case "join": GameHost.Join(); break;
+                    case "join": if (rest == "client") GameHost.JoinClient(); else GameHost.Join(); break;
                     default: Console.Write(GameHost.Command(line)); break;
                 }
             }

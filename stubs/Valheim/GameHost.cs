@@ -53,7 +53,13 @@ public static class GameHost
         }
         else
         {
-            foreach (var item in s_savedItems) pack.AddItem(item);
+            // The pack is loaded by prefab name, from this world's ObjectDB.
+            foreach (var saved in s_savedItems)
+            {
+                var item = pack.AddItem(ObjectDB.instance.GetItemPrefab(saved.m_dropPrefab.name), saved.m_stack);
+                item.m_customData = new Dictionary<string, string>(saved.m_customData);
+                item.m_equipped = saved.m_equipped;
+            }
             foreach (var pair in s_savedData) local.m_customData[pair.Key] = pair.Value;
         }
         local.GetSkills().Load(new ZPackage(s_savedSkills.GetArray()));
@@ -79,6 +85,14 @@ public static class GameHost
     }
 
     public static void Join() => StartWorld(s_server);
+
+    // Leaves, joins again as a client, and hands it each routed RPC that the server sent the last peer.
+    public static void JoinClient()
+    {
+        Leave();
+        StartWorld(false);
+        foreach (var (name, package) in Sent) ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), name, package);
+    }
 
     // The scene goes, as a scene change does; one frame lets the plug-in see that it went.
     static void TearDown()
