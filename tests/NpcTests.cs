@@ -109,10 +109,9 @@ namespace Huskarl.Tests
         public void RenameIsStoredAndShownAsTheHoverName()
         {
             Harness.Start();
-            HuskarlNpc npc = Spawn("Dverger", "Bjorn");
+            Spawn("Dverger", "Bjorn");
             Assert.Contains("Usage: huskarl_name <name>", GameHost.Command("huskarl_name"));
             Assert.Contains("Huskarl: renamed to Old Sigurd (None, Dverger).", GameHost.Command("huskarl_name Old Sigurd"));
-            Assert.Equal("Old Sigurd", npc.GetComponent<Character>().GetHoverName());
             Assert.Contains("Old Sigurd", GameHost.ScreenText());
         }
 

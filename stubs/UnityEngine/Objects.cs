@@ -111,7 +111,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => Engine.Comps<T>(this, true, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Engine.Comps<T>(this, true, includeInactive).ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Engine.Parents<T>(this, includeInactive).ToArray();
     }
 
     public class Component : Object

@@ -1,7 +1,6 @@
 // A plain stand-in for Valheim: the interface (the console Terminal, Localization, the Hud and its
 // messages and nameplates, the store), the game's input and cursor wrappers, camera, sound and Utils.
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -14,7 +13,6 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     static bool m_terminalInitialized;
-    static Terminal s_visible;
     public readonly List<string> m_chatBuffer = new List<string>();
 
     public class ConsoleEventArgs
@@ -49,7 +47,6 @@ public class Terminal : MonoBehaviour
     }
 
     void Awake() => InitTerminal();
-    void OnDestroy() { if (s_visible == this) s_visible = null; }
 
     // The game's own commands, once a session.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -57,13 +54,7 @@ public class Terminal : MonoBehaviour
     {
         if (m_terminalInitialized) return;
         m_terminalInitialized = true;
-        new ConsoleCommand("help", "Shows a list of console commands", args =>
-        {
-            foreach (var command in commands.Values.OrderBy(c => c.Command)) args.Context.AddString(command.Command + " - " + command.Description);
-        });
     }
-
-    public static bool IsVisible() => s_visible != null;
 
     public void AddString(string text) => m_chatBuffer.Add(text);
 
@@ -72,18 +63,6 @@ public class Terminal : MonoBehaviour
         string[] args = text.Split(' ');
         if (commands.TryGetValue(args[0].ToLower(), out ConsoleCommand command)) command.RunAction(new ConsoleEventArgs(text, this));
         else AddString("Unknown command " + args[0]);
-    }
-
-    // F5 opens and closes it; open, it shows its last lines.
-    void Update()
-    {
-        if (ZInput.GetKeyDown(KeyCode.F5)) s_visible = s_visible == this ? null : this;
-    }
-
-    void OnGUI()
-    {
-        if (s_visible != this) return;
-        GUI.Box(new Rect(0f, 0f, Screen.width, 300f), string.Join("\n", m_chatBuffer.Skip(m_chatBuffer.Count - 12)));
     }
 }
 
@@ -260,7 +239,7 @@ public class GameCamera : MonoBehaviour
         if (controller != null && controller.TakeInput(true)) m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
         transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * m_distance;
         transform.LookAt(player.transform.position + player.transform.forward * 2f);
-        bool free = Terminal.IsVisible() || StoreGui.IsVisible();
+        bool free = StoreGui.IsVisible();
         ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         ZCursor.SetVisible(free);
     }

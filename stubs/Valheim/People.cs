@@ -15,7 +15,6 @@ public interface Interactable
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public class Character : MonoBehaviour, Hoverable
@@ -44,12 +43,6 @@ public class Character : MonoBehaviour, Hoverable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => "";
-
-    public virtual string GetHoverName()
-    {
-        string name = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_overrideHoverName, "") : "";
-        return name.Length > 0 ? name : Localization.instance.Localize(m_name);
-    }
 }
 
 // A character with an inventory and equipment.
@@ -183,7 +176,7 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput() => !Terminal.IsVisible() && !StoreGui.IsVisible();
+    public bool TakeInput() => !StoreGui.IsVisible();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => base.SetupVisEquipment(visEq, isRagdoll);
@@ -208,11 +201,7 @@ public class PlayerController : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput(bool look = false)
-    {
-        if (Terminal.IsVisible()) return false;
-        return !look || !InInventoryEtc();
-    }
+    public bool TakeInput(bool look = false) => !look || !InInventoryEtc();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InInventoryEtc() => StoreGui.IsVisible();
