@@ -12,7 +12,6 @@ public class Terminal : MonoBehaviour
     public delegate List<string> ConsoleOptionsFetcher();
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    static bool m_terminalInitialized;
     public readonly List<string> m_chatBuffer = new List<string>();
 
     public class ConsoleEventArgs
@@ -48,13 +47,10 @@ public class Terminal : MonoBehaviour
 
     void Awake() => InitTerminal();
 
-    // The game's own commands, once a session.
+    // Where the game registers its own commands, which this stand-in has none of; a mod adds its own
+    // in a postfix.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal()
-    {
-        if (m_terminalInitialized) return;
-        m_terminalInitialized = true;
-    }
+    public static void InitTerminal() { }
 
     public void AddString(string text) => m_chatBuffer.Add(text);
 
