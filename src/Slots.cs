@@ -414,9 +414,10 @@ namespace BRATAVIK.Huskarl
             if (table == null) return 0d;
 
             double rate = 0d;
+            double scale = PrizeScaleFor(BaseMultiplier());
             foreach (SlotPrize prize in table)
             {
-                if (Worth(prize) * PrizeScaleFor(BaseMultiplier()) >= stake) rate += prize.Rate;
+                if (Worth(prize) * scale >= stake) rate += prize.Rate;
             }
             return rate;
         }
