@@ -116,7 +116,11 @@ namespace Huskarl.Tests
             Harness.Start(server: false);
             Assert.Equal(20, ConfigSync.Stake);
             Assert.Equal("RM_Fehu", Currency.Of(Symbol.Fehu));
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), sent.Name, sent.Package);
+            // The same table from a peer that is not the server is not taken.
+            ZRoutedRpc.instance.Receive(2L, sent.Name, sent.Package);
+            Assert.False(ConfigSync.FromServer);
+            Assert.Equal(20, ConfigSync.Stake);
+            ZRoutedRpc.instance.Receive(ZRoutedRpc.instance.GetServerPeerID(), sent.Name, sent.Package);
             Assert.True(ConfigSync.FromServer);
             Assert.Equal(30, ConfigSync.Stake);
             Assert.Equal(new[] { (Symbol.Fehu, 3, 40), (Symbol.Coin, 0, 0) }, ConfigSync.Table.Select(p => (p.Symbol, p.Matches, p.Items)));

@@ -86,12 +86,13 @@ public static class GameHost
 
     public static void Join() => StartWorld(s_server);
 
-    // Leaves, joins again as a client, and hands it each routed RPC that the server sent the last peer.
+    // Leaves, joins again as a client, and hands it, from its server, each routed RPC that the server
+    // sent the last peer.
     public static void JoinClient()
     {
         Leave();
         StartWorld(false);
-        foreach (var (name, package) in Sent) ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), name, package);
+        foreach (var (name, package) in Sent) ZRoutedRpc.instance.Receive(ZRoutedRpc.instance.GetServerPeerID(), name, package);
     }
 
     // The scene goes, as a scene change does; one frame lets the plug-in see that it went.

@@ -204,8 +204,16 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     public Action<long> m_onNewPeer;
     readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    readonly bool m_server;
 
-    public ZRoutedRpc(bool server) => instance = this;
+    public ZRoutedRpc(bool server)
+    {
+        m_server = server;
+        instance = this;
+    }
+
+    // This machine on a server; a client's server is a peer of its own.
+    public long GetServerPeerID() => m_server ? ZDOMan.GetSessionID() : 100L;
 
     public void Register<T>(string name, Action<long, T> f) where T : ZPackage =>
         m_functions[name.GetStableHashCode()] = (sender, package) => f(sender, (T)package);
@@ -214,7 +222,13 @@ public class ZRoutedRpc
     {
         var package = (ZPackage)parameters[0];
         if (targetPeerID != ZDOMan.GetSessionID() && targetPeerID != Everybody) GameHost.Send(targetPeerID, methodName, package);
-        else if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZDOMan.GetSessionID(), new ZPackage(package.GetArray()));
+        else Receive(ZDOMan.GetSessionID(), methodName, package);
+    }
+
+    // A message that arrived from a peer: its registered handler is called with the sender.
+    public void Receive(long sender, string methodName, ZPackage package)
+    {
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(sender, new ZPackage(package.GetArray()));
     }
 }
 

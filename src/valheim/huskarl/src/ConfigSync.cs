@@ -189,6 +189,7 @@ namespace BRATAVIK.Huskarl
                     HuskarlPlugin.Log.LogWarning($"Huskarl: ignoring a paytable pushed by {sender}; this instance is the server.");
                     return;
                 }
+                if (sender != ZRoutedRpc.instance.GetServerPeerID()) return;     // only the server's word counts
 
                 int version = package.ReadInt();
                 if (version != 1)
