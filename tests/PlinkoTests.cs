@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using BRATAVIK.Huskarl;
 using UnityEngine;
@@ -53,6 +55,39 @@ namespace Huskarl.Tests
             Assert.NotNull(StandIn.Find("0 of 5"));
             // Short of the price, the buy is not offered.
             Assert.DoesNotContain(StandIn.Screen, c => c.Kind == "Button" && c.Text.StartsWith("Buy"));
+        }
+
+        [Fact]
+        public void LeavingTheBenchPlaysOutEveryBallPaidForAndTheRainItStarts()
+        {
+            Harness.Start();
+            Harness.OpenNpc("gambler", "Plinko");
+            int price = ConfigSync.Stake, gold = Harness.Count(Symbol.Coin);
+
+            // Every bucket of the stake's round held on one gold, or on the rain over one gold.
+            void Buy(bool rain)
+            {
+                GameHost.Click("Buy 5 Balls");
+                GameHost.Wait(0.1f);
+                object round = typeof(PlinkoPanel).GetField("_round", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                var held = (Dictionary<int, Face>)typeof(PlinkoRound).GetField("_frozen", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(round);
+                for (int bucket = 0; bucket < PlinkoSim.Buckets; bucket++) held[bucket] = new Face { Symbol = Symbol.Coin, Gold = 1, Cascade = rain };
+            }
+
+            // Two dropped and the bench left: the three still in hand fall as well.
+            Buy(rain: false);
+            GameHost.Click("DROP");
+            GameHost.Click("DROP");
+            GameHost.Key(KeyCode.Escape);
+            Assert.Equal(gold - price + 5, Harness.Count(Symbol.Coin));
+
+            // Balls that find the rain as the bench closes bring its waves, a gold a rain ball.
+            GameHost.Use();
+            GameHost.Wait(0.1f);
+            Buy(rain: true);
+            GameHost.Click("DROP");
+            GameHost.Key(KeyCode.Escape);
+            Assert.True(Harness.Count(Symbol.Coin) >= gold - 2 * price + 5 + 5 * PlinkoSim.Columns);
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace BRATAVIK.Huskarl
         internal static void Close()
         {
             // A ball already paid for is not taken back because the window shut under it, so what
-            // is still in the air is settled before the board is cleared.
+            // is still in hand or in the air is settled before the board is cleared.
             try { SettleTheRest(); }
             catch (System.Exception ex) { Safety.Failed("PlinkoPanel.SettleTheRest", ex); }
             _open = false;
@@ -150,14 +150,15 @@ namespace BRATAVIK.Huskarl
             _wavesLeft = 0;
         }
 
-        // Finish what is still in the air, and the cascade if that is still coming. Both have already
-        // been paid for.
+        // Drop what is still in hand, finish what is in the air, and the cascade if that is still
+        // coming, or starts as they land. All of it has already been paid for.
         private static void SettleTheRest()
         {
             // Never opened. Without the board there is no way to settle anything, and a closed window
             // has no balls of its own to finish.
             if (_pegs == null) return;
 
+            while (_ballsLeft > 0 && Player.m_localPlayer != null) DropBall();
             for (int wave = 0; wave < 6 && _wavesLeft > 0; wave++)
             {
                 DropWave();
@@ -170,6 +171,7 @@ namespace BRATAVIK.Huskarl
             {
                 PlinkoSim.Step(_balls, _pegs);
                 BankLanded();
+                for (; _wavesLeft > 0; _wavesLeft--) DropWave();
             }
         }
 

@@ -369,7 +369,7 @@ namespace BRATAVIK.Huskarl
                 Step(balls, pegs);
                 path.Add(new Vec(ball.X, ball.Y));
                 if (ball.Knocked) knocks.Add(frame);
-                if (ball.Scored) break;
+                if (ball.Landed) break;
             }
 
             if (!ball.Scored)
