@@ -103,6 +103,35 @@ namespace Huskarl.Tests
         }
 
         [Fact]
+        public void ABladeWhoseMeshCannotBeReadEmitsFromABoxOverItsMiddle()
+        {
+            Harness.Start();
+            ObjectDB.instance.GetItemPrefab("SwordIron").transform.Find("attach").Find("model").GetComponent<MeshFilter>().sharedMesh.isReadable = false;
+            Harness.OpenNpc("guise", settle: 0.6f);
+            Assert.True(GameHost.Click("Iron sword"));
+            GameHost.Wait(0.6f);
+
+            // The built-in effect, then a borrowed one: each box sits over the middle of the blade.
+            void Emits(string effect)
+            {
+                Transform model = Player.m_localPlayer.GetVisEquipment().m_rightItemInstance.transform.Find("model");
+                Vector3 middle = model.TransformPoint(model.GetComponent<MeshFilter>().sharedMesh.bounds.center);
+                var boxes = model.GetComponentsInChildren<ParticleSystem>().Where(system => system.shape.shapeType == ParticleSystemShapeType.Box).ToList();
+                Assert.NotEmpty(boxes);
+                Assert.All(boxes, system => Assert.True(Vector3.Distance(middle, system.transform.position) < 0.001f, effect));
+            }
+            StandIn.Control bar = StandIn.Screen.First(c => c.Kind == "Scrollbar");
+            GameHost.Click(bar.Rect.center.x, bar.Rect.y + 2f);
+            Assert.True(GameHost.Click("Ember"));
+            GameHost.Wait(1f);
+            Emits("ember");
+            GameHost.Click(bar.Rect.center.x, bar.Rect.yMax - 2f);
+            Assert.True(GameHost.Click("Flamebrand"));
+            GameHost.Wait(0.6f);
+            Emits("Flamebrand");
+        }
+
+        [Fact]
         public void ALookOfAnotherKindIsRefusedAndTheGearKeepsItsOwn()
         {
             Harness.Start();

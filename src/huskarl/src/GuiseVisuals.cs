@@ -182,7 +182,7 @@ namespace BRATAVIK.Huskarl
 				GameObject holder = new GameObject(element.Key);
 				holder.transform.SetParent(parent, false);
 				holder.AddComponent<GuisePart>();
-				holder.transform.localPosition = blade.Renderer is MeshRenderer ? -blade.Where.center : Vector3.zero;
+				holder.transform.localPosition = blade.Renderer is MeshRenderer && Readable(blade) ? -blade.Where.center : Vector3.zero;
 
 				ParticleSystem system = holder.AddComponent<ParticleSystem>();
 				system.Stop();
@@ -505,7 +505,7 @@ namespace BRATAVIK.Huskarl
 
 				GameObject go = system.gameObject;
 				go.transform.SetParent(limb, false);
-				go.transform.localPosition = blade.Renderer is MeshRenderer ? -blade.Where.center : Vector3.zero;
+				go.transform.localPosition = blade.Renderer is MeshRenderer && Readable(blade) ? -blade.Where.center : Vector3.zero;
 				go.transform.localRotation = Quaternion.identity;
 				go.transform.localScale = Vector3.one;
 
