@@ -52,6 +52,13 @@ namespace Huskarl.Tests
                 Assert.True(race < 30, "no race paid");
             }
             Assert.Equal(ochre, Harness.Count(Symbol.Ochre));
+
+            // Another marble and currency picked since: the banner still tells the race that was run.
+            string result = StandIn.Find("Teal came ").Text;
+            var sky = StandIn.Screen.Last(c => c.Kind == "Label" && c.Text == "Sky");
+            GameHost.Click(sky.Rect.center.x, sky.Rect.center.y);
+            Harness.ClickLabel("O");
+            Assert.Equal(result, StandIn.Find(" came ").Text);
         }
 
         [Fact]

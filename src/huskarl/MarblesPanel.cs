@@ -36,6 +36,9 @@ internal static class MarblesPanel
     private static string _typing;
     private static readonly int[] _purse = new int[Enum.GetValues(typeof(Symbol)).Length];
     private static RaceResult _race;
+    // The marble and currency that race was run on: its result is theirs, whatever is picked since.
+    private static int _raceBacked;
+    private static Symbol _raceCurrency;
     private static Replay _replay;
     private static float _raceStart;
     private static bool _racing;
@@ -175,6 +178,8 @@ internal static class MarblesPanel
         // currency buys the same blessings as a gold one of the same value.
         int goldStaked = stake * Slots.GoldValue[(int)_currency];
         _race = Marbles.Run(_backed, stake, rng, Gambling.WinBonus, Marbles.CharmsFor(goldStaked));
+        _raceBacked = _backed;
+        _raceCurrency = _currency;
         if (_race.Payout > 0) { Payout.GiveOf(player, _currency, _race.Payout); }
         Gambling.Raise(stake * Slots.GoldValue[(int)_currency]);
         RareDrop.Roll(player, stake * Slots.GoldValue[(int)_currency]);
@@ -248,7 +253,7 @@ internal static class MarblesPanel
     {
         Rect r = new Rect(inner.center.x - 250f, inner.y + 8f, 500f, 104f);
         Color lit = Celebrating && _race.Payout > 0
-            ? Color.Lerp(Theme.Brass, Colours[_backed], Mathf.PingPong(Time.realtimeSinceStartup * 4f, 1f))
+            ? Color.Lerp(Theme.Brass, Colours[_raceBacked], Mathf.PingPong(Time.realtimeSinceStartup * 4f, 1f))
             : Theme.Brass;
         Art.DrawGlow(new Rect(r.x - 90f, r.y - 60f, r.width + 180f, r.height + 120f),
             new Color(lit.r, lit.g, lit.b, 0.28f));
@@ -758,7 +763,7 @@ internal static class MarblesPanel
             return;
         }
         bool won = _race.Payout > 0;
-        Color tone = _race.Place == 0 ? Theme.BrassHi : won ? Colours[_backed] : Theme.Muted;
+        Color tone = _race.Place == 0 ? Theme.BrassHi : won ? Colours[_raceBacked] : Theme.Muted;
         if (won && Celebrating)
         {
             Art.DrawGlow(new Rect(r.x, r.y - 20f, r.width, r.height + 40f),
@@ -767,8 +772,8 @@ internal static class MarblesPanel
         Art.DrawPanel(r, new Color(Theme.Carve.r, Theme.Carve.g, Theme.Carve.b, 0.75f));
         Art.DrawPanelEdge(r, new Color(tone.r, tone.g, tone.b, won ? 0.9f : 0.3f));
 
-        string line = Marbles.Names[_backed] + " came " + Ordinal(_race.Place + 1);
-        if (_race.Payout > 0) { line += "    " + _race.Payout + " " + Slots.Name(_currency); }
+        string line = Marbles.Names[_raceBacked] + " came " + Ordinal(_race.Place + 1);
+        if (_race.Payout > 0) { line += "    " + _race.Payout + " " + Slots.Name(_raceCurrency); }
         GUIStyle white = new GUIStyle(Theme.Wordmark)
             { alignment = TextAnchor.MiddleCenter, fontSize = _race.Place == 0 ? 26 : 20,
               normal = { textColor = tone } };
@@ -781,7 +786,7 @@ internal static class MarblesPanel
         float left = r.center.x - total * 0.5f;
         if (_race.Payout > 0)
         {
-            SlotArt.Draw(new Rect(left, r.center.y - icon * 0.5f, icon, icon), _currency, 1f);
+            SlotArt.Draw(new Rect(left, r.center.y - icon * 0.5f, icon, icon), _raceCurrency, 1f);
             GUI.Label(new Rect(left + icon + 14f, r.y, width, r.height), line, white);
             return;
         }

@@ -309,8 +309,9 @@ namespace BRATAVIK.Huskarl
 
             Vec[] starts = new Vec[Runners];
             // Runners are spread across the channel a short way down the line,
-            // in a shuffled order.
-            float gap = 14.8f * 2f / (Runners - 1);
+            // in a shuffled order, in two rows so that neighbours do not overlap.
+            int lanes = Runners / 2;
+            float gap = 14.8f * 2f / (lanes - 1);
             float spacing = Radius * 2.2f;
             int[] order = new int[Runners];
             for (int i = 0; i < Runners; i++)
@@ -327,10 +328,10 @@ namespace BRATAVIK.Huskarl
             for (int rank = 0; rank < Runners; rank++)
             {
                 int id = order[rank];
-                int track = id / Runners;
-                int lane = id % Runners;
+                int track = id / lanes;
+                int lane = id % lanes;
                 AlongBy(line, 9.6f + track * spacing, out Vec at, out Vec across);
-                float offset = (lane - (Runners - 1) / 2f) * gap;
+                float offset = (lane - (lanes - 1) / 2f) * gap;
                 starts[rank] = at + across * offset;
             }
 
