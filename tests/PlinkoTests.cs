@@ -58,7 +58,7 @@ namespace Huskarl.Tests
         }
 
         [Fact]
-        public void LeavingTheBenchPlaysOutEveryBallPaidForAndTheRainItStarts()
+        public void EveryBallPaidForAndEveryRainItStartsIsPlayedOutWatchedOrLeft()
         {
             Harness.Start();
             Harness.OpenNpc("gambler", "Plinko");
@@ -88,6 +88,17 @@ namespace Huskarl.Tests
             GameHost.Click("DROP");
             GameHost.Key(KeyCode.Escape);
             Assert.True(Harness.Count(Symbol.Coin) >= gold - 2 * price + 5 + 5 * PlinkoSim.Columns);
+
+            // Watched, a second ball on the rain while the first one's waves still fall adds its own.
+            GameHost.Use();
+            GameHost.Wait(0.1f);
+            gold = Harness.Count(Symbol.Coin);
+            Buy(rain: true);
+            GameHost.Click("DROP");
+            GameHost.Wait(0.3f);
+            GameHost.Click("DROP");
+            GameHost.Wait(30f);
+            Assert.Equal(gold - price + 2 * 5 * PlinkoSim.Columns, Harness.Count(Symbol.Coin));
         }
 
         [Fact]

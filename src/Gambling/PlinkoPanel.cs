@@ -346,7 +346,7 @@ namespace BRATAVIK.Huskarl
         // Hitting the cascade bucket starts several waves of balls, one ball over every lane each.
         private static void BeginCascade(int bucket)
         {
-            _wavesLeft = CascadeWaves;
+            _wavesLeft += CascadeWaves;
             _nextWaveAt = Time.realtimeSinceStartup;
             _status = "Cascade! " + CascadeWaves + " waves, every lane.";
             _flashes.Add(new Flash { Bucket = bucket, Until = Time.realtimeSinceStartup + 1.4f, Ink = Theme.BrassHi });
