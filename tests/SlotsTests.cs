@@ -46,7 +46,7 @@ namespace Huskarl.Tests
             Assert.Contains("  pays back 236.8%, breaks even 1 pull in 3.5", shown);
             Assert.Contains("Stake 20 gold, 12.9% of gold comes back, 4.1 Sowilo per 1000 gold staked.", Harness.Capture(() => GameHost.Command("huskarl_slots reload")));
 
-            File.WriteAllText(ConfigSync.Path, "version 1\nstake 50\nFehu 3 0.25 0 30\nGold 0 0.75 5 0\n");
+            File.WriteAllText(ConfigSync.Path, "version 1\nstake 50\nitem Fehu Wood\nFehu 3 0.25 0 30\nGold 0 0.75 5 0\n");
             string reloaded = GameHost.Command("huskarl_slots reload");
             Assert.Contains("Huskarl: paytable reloaded. It reaches each player as they connect.", reloaded);
             Assert.Contains("Huskarl: 50 gold a pull", reloaded);
@@ -54,6 +54,12 @@ namespace Huskarl.Tests
             Assert.Contains("  anything else     2 gold                1 in 1", reloaded);
             Assert.Contains("  pays back 12.5%", reloaded);
             Assert.DoesNotContain("x Sowilo", reloaded);
+
+            // A deleted file is written afresh with the shipped items, not the ones it had.
+            File.Delete(ConfigSync.Path);
+            GameHost.Command("huskarl_slots reload");
+            Assert.Contains("item Fehu RM_Fehu", File.ReadAllText(ConfigSync.Path));
+            Assert.Equal("RM_Fehu", Currency.Of(Symbol.Fehu));
         }
 
         [Fact]
@@ -202,12 +208,14 @@ namespace Huskarl.Tests
         public void AnOldFileIsMovedAsideUnlessPinned()
         {
             Harness.Start();
-            const string old = "stake 30\nGold 0 1 5 0\n";
+            const string old = "stake 30\nitem Fehu Wood\nGold 0 1 5 0\n";
             File.WriteAllText(ConfigSync.Path, old);
             ConfigSync.LoadFromDisk();
             Assert.Equal(old, File.ReadAllText(ConfigSync.Path + ".v0.bak"));
             Assert.Contains("\nversion 1\n", File.ReadAllText(ConfigSync.Path).Replace("\r", ""));
             Assert.Equal((20, Slots.DefaultTable().Length), (ConfigSync.Stake, ConfigSync.Table.Length));
+            Assert.Contains("item Fehu RM_Fehu", File.ReadAllText(ConfigSync.Path));
+            Assert.Equal("RM_Fehu", Currency.Of(Symbol.Fehu));
 
             File.Delete(ConfigSync.Path + ".v0.bak");
             File.WriteAllText(ConfigSync.Path, "version 0 pin\n" + old);

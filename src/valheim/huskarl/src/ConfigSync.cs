@@ -85,10 +85,11 @@ namespace BRATAVIK.Huskarl
                 string aside = Path + ".v" + from.ToString(CultureInfo.InvariantCulture) + ".bak";
                 if (File.Exists(aside)) File.Delete(aside);
                 File.Move(Path, aside);
+                Prefabs = Slots.DefaultPrefabs(); Currency.Forget();
                 File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), 20, Currency.Sensible()));
 
                 Table = Slots.DefaultTable();
-                Stake = 20; Prefabs = Slots.DefaultPrefabs();
+                Stake = 20;
 
                 HuskarlPlugin.Log.LogWarning($"Huskarl: this server's paytable was version {from} and the mod ships 1, " +
                     $"so it has been REPLACED with the current one. Your old file is at {aside}. " +
@@ -120,6 +121,7 @@ namespace BRATAVIK.Huskarl
             {
                 if (!File.Exists(Path))
                 {
+                    Prefabs = Slots.DefaultPrefabs(); Currency.Forget();
                     File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), 20, Currency.Sensible()));
                     Table = Slots.DefaultTable();
                     Stake = 20;
