@@ -27,6 +27,7 @@ namespace BRATAVIK.Huskarl
 
                 GameObject spilled = Object.Instantiate(prefab, player.transform.position + Vector3.up, Quaternion.identity);
                 spilled.GetComponent<ItemDrop>().m_itemData.m_stack = chunk;
+                spilled.GetComponent<ItemDrop>().Save();
             }
         }
 

@@ -32,6 +32,10 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    // Writes the item to its networked object. Items on the stand-in's ground are not networked, so
+    // m_itemData is already all there is.
+    public void Save() { }
+
     public class ItemData
     {
         public int m_stack = 1;
