@@ -102,6 +102,14 @@ namespace Huskarl.Tests
         }
 
         [Fact]
+        public void APreviewFallIsRecordedUntilTheBallIsAtRestInItsPad()
+        {
+            // Not cut off where it enters a pad: the ball is played back down to the floor.
+            Fall fall = PlinkoSim.Drop(4, 7);
+            Assert.True(fall.Path[fall.Frames - 1].Y > 134f);
+        }
+
+        [Fact]
         public void ShowingIsFixedBySeedBucketAndTurnAndTurnsOver()
         {
             var round = new PlinkoRound(12345);
