@@ -1,80 +1,211 @@
+using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace BRATAVIK.Huskarl
 {
-    // What an effect is made of: colour, sprite, emission and light, per built-in key.
-    internal sealed class GuiseElement
+    // Effects borrowed from items: a curated list of item display names, each mapped to
+    // the name the picker shows, and the attach under each item that carries particles,
+    // trails or lights.
+    internal static class GuiseEffects
     {
-        internal string Key;
-        internal Color Colour;
-        internal GuiseSprite Sprite;
-        internal float Rate;
-        internal float Lifetime;
-        internal float Speed;
-        internal float SizeMin;
-        internal float SizeMax;
-        internal float Gravity;
-        internal Vector3 Drift;
-        internal float Stretch;
-        internal float Noise;
-        internal float NoiseFrequency;
-        internal bool GrowThenShrink;
-        internal bool Arcs;
-        internal float ShellStrength;
-        internal float LightIntensity;
-        internal float LightRange;
-
-        private static Dictionary<string, GuiseElement> _table;
-
-        internal Gradient Ramp()
+        // The shown name for an item's display name, matched case-insensitively, or null.
+        private static string Curation(string displayName)
         {
-            var ramp = new Gradient();
-            Color hot = Color.Lerp(Colour, Color.white, 0.75f);
-            Color cold = Colour;
-            Color ash = new Color(Colour.r * 0.25f, Colour.g * 0.25f, Colour.b * 0.3f);
-            ramp.SetKeys(
-                new[] { new GradientColorKey(hot, 0f), new GradientColorKey(cold, 0.35f), new GradientColorKey(ash, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.15f), new GradientAlphaKey(0.8f, 0.6f), new GradientAlphaKey(0f, 1f) });
-            return ramp;
+            if (string.IsNullOrEmpty(displayName)) return null;
+            var wanted = displayName.Trim();
+            for (int i = 0; i < Curated.GetLength(0); i++)
+                if (string.Equals(Curated[i, 0], wanted, StringComparison.OrdinalIgnoreCase))
+                    return Curated[i, 1];
+            return null;
         }
 
-        internal static GuiseElement Of(string key)
+        internal struct Donor
         {
-            if (string.IsNullOrEmpty(key)) return null;
-            Build();
-            GuiseElement found;
-            return _table.TryGetValue(key, out found) ? found : null;
+            internal string Prefab;
+            internal string Name;
+            internal int Systems;
         }
 
-        private static void Build()
+        // The curated donors present in the ObjectDB, cached and rebuilt whenever the
+        // ObjectDB instance changes.
+        internal static List<Donor> All()
         {
-            if (_table != null) return;
-            _table = new Dictionary<string, GuiseElement>
+            var ldb = ObjectDB.instance;
+            if (ldb == null || ldb.m_items == null) return Found;
+            int instanceId = ldb.GetInstanceID();
+            if (instanceId == _builtFor) return Found;
+            _builtFor = instanceId;
+            Found.Clear();
+            try
             {
-                { "ember", new GuiseElement { Key = "ember", Colour = new Color(1f, 0.45f, 0.12f),
-                    Sprite = GuiseSprite.Flame, Rate = 130f, Lifetime = 0.9f, Speed = 0.35f,
-                    SizeMin = 0.10f, SizeMax = 0.19f, Gravity = -0.55f, GrowThenShrink = true,
-                    ShellStrength = 0.85f, LightIntensity = 1.3f, LightRange = 3.4f } },
-                { "rime", new GuiseElement { Key = "rime", Colour = new Color(0.62f, 0.9f, 1f),
-                    Sprite = GuiseSprite.Crystal, Rate = 40f, Lifetime = 1.6f, Speed = 0.12f,
-                    SizeMin = 0.05f, SizeMax = 0.10f, Gravity = 0.06f, Noise = 0.10f, NoiseFrequency = 0.6f,
-                    ShellStrength = 0.6f, LightIntensity = 0.8f, LightRange = 2.8f } },
-                { "storm", new GuiseElement { Key = "storm", Colour = new Color(1f, 0.9f, 0.3f),
-                    Sprite = GuiseSprite.Streak, Rate = 45f, Lifetime = 0.12f, Speed = 0.9f,
-                    SizeMin = 0.035f, SizeMax = 0.07f, Gravity = 0f, Stretch = 3f,
-                    Noise = 0.35f, NoiseFrequency = 4f, Arcs = true,
-                    ShellStrength = 0.7f, LightIntensity = 1.4f, LightRange = 3.6f } },
-                { "venom", new GuiseElement { Key = "venom", Colour = new Color(0.45f, 0.85f, 0.2f),
-                    Sprite = GuiseSprite.Blob, Rate = 14f, Lifetime = 1.4f, Speed = 0.05f,
-                    SizeMin = 0.07f, SizeMax = 0.12f, Gravity = 1.1f, Stretch = 2.6f,
-                    ShellStrength = 0.45f, LightIntensity = 0.7f, LightRange = 2.4f } },
-                { "barrow", new GuiseElement { Key = "barrow", Colour = new Color(0.8f, 0.95f, 0.9f),
-                    Sprite = GuiseSprite.Dot, Rate = 12f, Lifetime = 2.4f, Speed = 0.08f,
-                    SizeMin = 0.09f, SizeMax = 0.16f, Gravity = -0.05f, Drift = new Vector3(0f, 0.22f, 0f),
-                    Noise = 0.45f, NoiseFrequency = 0.4f,
-                    ShellStrength = 0.5f, LightIntensity = 0.8f, LightRange = 2.6f } }
-            };
+                foreach (var found in ldb.m_items)
+                {
+                    if (found == null) continue;
+                    var item = found.GetComponent<ItemDrop>();
+                    if (item == null || item.m_itemData == null || item.m_itemData.m_shared == null)
+                        continue;
+                    if (!GuiseKind.Holdable(item.m_itemData.m_shared)) continue;
+                    var effect = Curation(Localization.instance.Localize(item.m_itemData.m_shared.m_name));
+                    if (effect == null) continue;
+                    var attach = Attach(found);
+                    if (attach == null) continue;
+                    int systems = attach.GetComponentsInChildren<ParticleSystem>(true).Length;
+                    // Under each shown name, the donor with the most particle systems wins.
+                    int existing = -1;
+                    for (int i = 0; i < Found.Count; i++)
+                        if (Found[i].Name == effect)
+                            existing = i;
+                    if (existing >= 0)
+                    {
+                        if (systems <= Found[existing].Systems) continue;
+                        Found.RemoveAt(existing);
+                    }
+                    Found.Add(new Donor { Prefab = found.name, Name = effect, Systems = systems });
+                }
+
+                // Alphabetical by the shown name, so the order is the same every time.
+                Found.Sort((a, b) => string.Compare(
+                    a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+                GuiseDiag.Say("curated effects available: " + Found.Count + " of " + Curated.GetLength(0) + " listed");
+            }
+            catch (Exception e) { Safety.Failed("GuiseEffects.All", e); }
+            return Found;
         }
+
+        // The effect-bearing attach under the named item prefab, or null.
+        internal static GameObject EffectSource(string prefabName)
+        {
+            var ldb = ObjectDB.instance;
+            var prefab = ldb == null ? null : ldb.GetItemPrefab(prefabName);
+            if (prefab == null) return null;
+            return Attach(prefab);
+        }
+
+        // The first direct child named "attach" or "attach_skin" that has an effect
+        // anywhere under it.
+        private static GameObject Attach(GameObject prefab)
+        {
+            for (int i = 0; i < prefab.transform.childCount; i++)
+            {
+                var child = prefab.transform.GetChild(i);
+                var name = child.gameObject.name;
+                if (name != "attach" && name != "attach_skin") continue;
+                if (HasEffect(child.gameObject)) return child.gameObject;
+            }
+
+            return null;
+        }
+
+        // A particle system, a trail or a light anywhere in the subtree.
+        private static bool HasEffect(GameObject go)
+        {
+            if (go.GetComponentsInChildren<ParticleSystem>(true).Length > 0) return true;
+            if (go.GetComponentsInChildren<TrailRenderer>(true).Length > 0) return true;
+            foreach (var light in go.GetComponentsInChildren<Light>(true))
+                if (light != null) return true;
+            return false;
+        }
+
+        // The item display names the curated list looks for.
+        internal static List<string> Wanted()
+        {
+            var names = new List<string>();
+            for (int i = 0; i < Curated.GetLength(0); i++)
+                names.Add(Curated[i, 0]);
+            return names;
+        }
+
+        // Every holdable item with an effect under its attach, by its own display name,
+        // sorted and not cached.
+        internal static List<Donor> Candidates()
+        {
+            var candidates = new List<Donor>();
+            var ldb = ObjectDB.instance;
+            if (ldb == null || ldb.m_items == null) return candidates;
+            foreach (var found in ldb.m_items)
+            {
+                if (found == null) continue;
+                var item = found.GetComponent<ItemDrop>();
+                if (item == null || item.m_itemData == null || item.m_itemData.m_shared == null)
+                    continue;
+                if (!GuiseKind.Holdable(item.m_itemData.m_shared)) continue;
+                var attach = Attach(found);
+                if (attach == null) continue;
+                candidates.Add(new Donor
+                {
+                    Prefab = found.name,
+                    Name = Localization.instance.Localize(item.m_itemData.m_shared.m_name),
+                    Systems = attach.GetComponentsInChildren<ParticleSystem>(true).Length
+                });
+            }
+            candidates.Sort((a, b) => string.Compare(
+                a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+            return candidates;
+        }
+
+        // The shown name of a curated donor, or the prefab name itself.
+        internal static string NameOf(string prefabName)
+        {
+            foreach (var donor in All())
+                if (donor.Prefab == prefabName) return donor.Name;
+            return prefabName;
+        }
+
+        internal static bool Exists(string prefabName)
+        {
+            if (string.IsNullOrEmpty(prefabName)) return false;
+            foreach (var donor in All())
+                if (donor.Prefab == prefabName) return true;
+            return false;
+        }
+
+        internal static GameObject Wear(GameObject host, string donorPrefab, float scale)
+        {
+            return GuiseVisuals.BuildBorrowed(host, donorPrefab, scale);
+        }
+
+        // Item display name, then the name the picker shows.
+        private static readonly string[,] Curated =
+        {
+            { "Blood Drinker", "Bloodthirst" },
+            { "Buckshot", "Scattershot" },
+            { "Cheat sword", "Gleam" },
+            { "Cranium Basher", "Skullfire" },
+            { "Dark Sword", "Gloom" },
+            { "Dead Raiser", "Wraithcall" },
+            { "Death Grip", "Gravehold" },
+            { "Dragur Axe", "Draugr" },
+            { "Dundr", "Thunderhead" },
+            { "Dyrnwyn", "Flamebrand" },
+            { "Evergrowth Staff", "Verdant" },
+            { "Firestarter", "Kindle" },
+            { "Heartrender", "Rend" },
+            { "Himminafl", "Skybolt" },
+            { "Klossen", "Hammerfall" },
+            { "Nidhögg the Primal", "Nidhogg" },
+            { "Nidhögg the Thundering", "Nidhogg's Storm" },
+            { "SkeletonStaff", "Bonelight" },
+            { "Skullcrusher", "Sunder" },
+            { "Spirit Caller", "Spirit" },
+            { "Tempest Staff", "Tempest" },
+            { "Thunderblood Atgeir", "Thunderblood" },
+            { "Torch", "Torchfire" },
+            { "Blue Core Axe", "Azure Core" },
+            { "Core Axe", "Emberstone" },
+            { "Fire Skeleton Sword", "Pyre" },
+            { "Firestaff", "Firebrand" },
+            { "Flametal Axe", "Flametal" },
+            { "Frostfire Dagger", "Frostfire" },
+            { "Moder's Sorrow", "Moder's Breath" },
+            { "Purple Core Axe", "Voidstone" },
+            { "Sparkler", "Sparks" },
+            { "Staff of the Wild", "Wildgrowth" },
+            { "[item_torchmist]", "Mistfire" }
+        };
+
+        private static readonly List<Donor> Found = new List<Donor>();
+        private static int _builtFor = -1;
     }
 }
