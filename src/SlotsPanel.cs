@@ -97,7 +97,7 @@ namespace BRATAVIK.Huskarl
 
             Art.EnsureBuilt();
 
-            float width = Mathf.Min((float)1060, Screen.width - 80);
+            float width = Mathf.Min(1060f, Screen.width - 80);
             float height = Mathf.Min(CabinetHeight, (float)Screen.height - 60);
             _window = new Rect((Screen.width - width) * 0.5f, (Screen.height - height) * 0.5f, width, height);
         }
@@ -474,18 +474,18 @@ namespace BRATAVIK.Huskarl
             Rect window = new Rect(0f, 0f, _window.width, _window.height);
             Theme.DrawSlab(window);
 
-            const float Margin = (float)30;
+            const float Margin = 30f;
             Rect inner = new Rect(Margin, Margin * 0.5f, window.width - Margin * 2f, window.height - Margin * 1.1f);
 
             float top = DrawMarquee(inner);
-            float footY = inner.yMax - (float)44;
+            float footY = inner.yMax - 44f;
 
             // The glass holds the three reels with their gaps and an inlay;
             // the lever sits at its right and the paytable takes the rest.
-            float glassSize = CellSize * Slots.Reels + ReelGap * (Slots.Reels - 1) + (float)40;
-            float available = inner.width - glassSize - (float)96 - (float)34;
+            float glassSize = CellSize * Slots.Reels + ReelGap * (Slots.Reels - 1) + 40f;
+            float available = inner.width - glassSize - 96f - 34f;
 
-            Rect glass = new Rect(inner.x, top, glassSize, VisibleRows * CellSize + (float)40); // padding top+bottom
+            Rect glass = new Rect(inner.x, top, glassSize, VisibleRows * CellSize + 40f); // padding top+bottom
             float lift = _freeSpins > 0
                 ? 1f
                 : Won && _result.IsJackpot
@@ -495,7 +495,7 @@ namespace BRATAVIK.Huskarl
             {
                 float reachIn = 2f * Mathf.Min(Mathf.Min(glass.center.x - inner.x, inner.xMax - glass.center.x),
                                               Mathf.Min(glass.center.y - inner.y, inner.yMax - glass.center.y));
-                float edge = Mathf.Max((float)0, Mathf.Min(glass.width * 2.2f, reachIn));
+                float edge = Mathf.Max(0f, Mathf.Min(glass.width * 2.2f, reachIn));
                 Rect disc = new Rect(0f, 0f, edge, edge) { center = glass.center };
                 Art.DrawRays(disc, Theme.BrassHi, Time.realtimeSinceStartup * 0.035f, lift * 0.3f);
             }
@@ -699,7 +699,7 @@ namespace BRATAVIK.Huskarl
         /// </summary>
         private static void DrawLever(Rect r)
         {
-            const float Cap = (float)62;
+            const float Cap = 62f;
             float travel = r.height - Cap - 36f;
 
             Rect housing = new Rect(r.center.x - 26f, r.y, 52f, r.height);
@@ -781,7 +781,7 @@ namespace BRATAVIK.Huskarl
             }
 
             Color tone = _result.IsJackpot
-                ? (Color)Theme.BrassHi
+                ? Theme.BrassHi
                 : _result.Prize.Matches >= 3
                     ? SlotArt.Colour(_result.Prize.Symbol)
                     : _result.Prize.Matches == 2 ? Theme.Text : Theme.Muted;
@@ -876,11 +876,11 @@ namespace BRATAVIK.Huskarl
             y += 26f;
 
             // The auto toggle sits at the right end of the stake row.
-            const float btnW = (float)150;
-            const float btnH = (float)52;
-            const float gap = (float)14;
+            const float btnW = 150f;
+            const float btnH = 52f;
+            const float gap = 14f;
 
-            float rowW = Slots.Multipliers.Length * (btnW + gap) - gap + 40f + (float)170;
+            float rowW = Slots.Multipliers.Length * (btnW + gap) - gap + 40f + 170f;
             float x = r.center.x - rowW * 0.5f;
 
             for (int i = 0; i < Slots.Multipliers.Length; i++)
@@ -995,7 +995,7 @@ namespace BRATAVIK.Huskarl
             y += 10f;
 
             // Largest first, the way a fruit machine's sign runs.
-            float rowH = Mathf.Min((float)34, (r.height - 240f) / Slots.GoldValue.Length);
+            float rowH = Mathf.Min(34f, (r.height - 240f) / Slots.GoldValue.Length);
             for (int s = Slots.GoldValue.Length - 1; s >= 0; s--)
             {
                 Symbol symbol = (Symbol)s;
