@@ -37,7 +37,7 @@ namespace BRATAVIK.Huskarl
         // Set once the last reel has landed, so the result plays only once.
         private static bool _celebrated;
         private static readonly float[] StopAt = { 2.2f, 3.1f, 4f };
-        private static readonly bool[] _reelLanded = new bool[3];
+        private static readonly bool[] _reelLanded = new bool[Slots.Reels];
         private static float _settledAt = float.NegativeInfinity;
 
         // The symbol shown beside the result text.
@@ -205,7 +205,7 @@ namespace BRATAVIK.Huskarl
 
             // Each reel takes a note the frame its stop time turns up, so
             // they click home one after another rather than all at once.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Slots.Reels; i++)
             {
                 if (_reelLanded[i] || elapsed < StopAt[i])
                 {
@@ -361,7 +361,7 @@ namespace BRATAVIK.Huskarl
                 {
                     _bonusMultiplier = multiplier;
                 }
-                _freeSpins += 3;
+                _freeSpins += Slots.BonusSpins;
                 _bonusStruck = true;
             }
 
@@ -373,7 +373,7 @@ namespace BRATAVIK.Huskarl
                         ? "No match"
                         : _result.Prize.Matches + " of a kind";
             _resultText += _bonusStruck
-                ? "    " + 3 + " free spins"
+                ? "    " + Slots.BonusSpins + " free spins"
                 : "    " + paid;
             _prizeSymbol = _result.Items > 0 && Payout.Has(_result.Prize.Symbol)
                 ? _result.Prize.Symbol
@@ -396,8 +396,8 @@ namespace BRATAVIK.Huskarl
 
         private static Symbol[][] BuildStrips(SpinResult spin, System.Random rng)
         {
-            Symbol[][] strips = new Symbol[3][];
-            for (int reel = 0; reel < 3; reel++)
+            Symbol[][] strips = new Symbol[Slots.Reels][];
+            for (int reel = 0; reel < Slots.Reels; reel++)
             {
                 Symbol[] strip = new Symbol[Cells];
                 for (int i = 0; i < Cells; i++)
@@ -515,7 +515,7 @@ namespace BRATAVIK.Huskarl
 
         private static float DrawMarquee(Rect inner)
         {
-            Rect plate = new Rect(inner.center.x - 250f, inner.y + 8f, 500f, 104f);
+            Rect plate = new Rect(inner.center.x - 250f, inner.y + 8f, 500f, MarqueeHeight);
             Color glow = Won && Celebrating
                 ? Color.Lerp(Theme.Brass, SlotArt.Colour(_result.Prize.Symbol), Mathf.PingPong(Time.realtimeSinceStartup * 4f, 1f))
                 : Theme.Brass;
@@ -567,7 +567,6 @@ namespace BRATAVIK.Huskarl
                 : new Color(0.04f, 0.04f, 0.05f, 1f));
             Art.DrawPanelEdge(glass, edgeColour);
 
-            const float ReelGap = 10f;
             float reelsWidth = CellSize * Slots.Reels + ReelGap * (Slots.Reels - 1);
             float originX = glass.center.x - reelsWidth * 0.5f;
             float top = glass.y + 20f;
