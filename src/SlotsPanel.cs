@@ -504,10 +504,10 @@ namespace BRATAVIK.Huskarl
             DrawLever(new Rect(glass.xMax + 16f, top, 96f, glass.height));
             DrawPaytable(new Rect(glass.xMax + 96f + 34f, top, Mathf.Max(220f, available), glass.height));
 
-            float stakeY = glass.yMax + 16f;
-            DrawResultBanner(new Rect(inner.x, stakeY, glass.width + 96f + 16f, BannerHeight));
+            float bannerY = glass.yMax + 16f;
+            DrawResultBanner(new Rect(inner.x, bannerY, glass.width + 96f + 16f, BannerHeight));
 
-            DrawControls(new Rect(inner.x, stakeY + BannerHeight + 20f, inner.width, ControlsHeight));
+            DrawControls(new Rect(inner.x, bannerY + BannerHeight + 20f, inner.width, ControlsHeight));
             DrawFooter(new Rect(inner.x, footY, inner.width, 44f));
 
             GUI.DragWindow(new Rect(0f, 0f, window.width, 40f));
@@ -1032,11 +1032,11 @@ namespace BRATAVIK.Huskarl
                 y += rowH;
             }
 
-            SlotPrize pair = Find(Symbol.Coin, 0);
+            SlotPrize loss = Find(Symbol.Coin, 0);
             string[] notes =
             {
                 "Two alike pays one of that rune",
-                "Anything else pays " + Slots.Describe(pair, multiplier),
+                "Anything else pays " + Slots.Describe(loss, multiplier),
                 "Every pull pays something"
             };
 
