@@ -63,8 +63,7 @@ namespace BRATAVIK.Huskarl
         internal static Layout LayoutOf(int seed)
         {
             int n = InRotation.Length;
-            int i = ((seed % n) + n) % n;
-            return InRotation[i];
+            return InRotation[((seed % n) + n) % n];
         }
 
         /// <summary>
@@ -75,8 +74,7 @@ namespace BRATAVIK.Huskarl
         internal static Vec[] Centreline(int seed)
         {
             System.Random rng = new System.Random(seed);
-            Layout layout = LayoutOf(seed);
-            switch (layout)
+            switch (LayoutOf(seed))
             {
                 case Layout.Spiral: return Scale(Spiral(rng));
                 case Layout.Figure8: return Scale(Figure8(rng));
@@ -238,8 +236,7 @@ namespace BRATAVIK.Huskarl
             }
             for (int i = 0; i < line.Length - 1; i++)
             {
-                bool dead = AtACrossing(crossings, (line[i] + line[i + 1]) * 0.5f, ChannelHalf);
-                if (dead)
+                if (AtACrossing(crossings, (line[i] + line[i + 1]) * 0.5f, ChannelHalf))
                 {
                     continue;
                 }
@@ -285,11 +282,10 @@ namespace BRATAVIK.Huskarl
                 int kind = rng.Next(100);
                 if (kind < 42)
                 {
-                    float r = 17.08f;
                     spinners.Add(new Spinner
                     {
                         At = on,
-                        R = r,
+                        R = 17.08f,
                         Speed = (1.8f + (float)rng.NextDouble() * 2.4f) * (rng.Next(2) == 0 ? 1f : -1f),
                         Phase = (float)rng.NextDouble() * 6.283f,
                         Blades = 3 + rng.Next(2),
