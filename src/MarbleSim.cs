@@ -256,7 +256,7 @@ namespace BRATAVIK.Huskarl
             int drawableWalls = walls.Count;
 
             // A frame around the arena so nothing is ever outside the world.
-            float b = 30f;
+            float b = Margin;
             walls.Add(new Seg(-b, -b, Width + b, -b));
             walls.Add(new Seg(-b, Height + b, Width + b, Height + b));
             walls.Add(new Seg(-b, -b, -b, Height + b));
