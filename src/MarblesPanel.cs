@@ -44,7 +44,7 @@ internal static class MarblesPanel
     private static bool _racing;
     private static bool _settled;
     private static float _settledAt = float.NegativeInfinity;
-    private static readonly bool[] _crossed = new bool[10];
+    private static readonly bool[] _crossed = new bool[MarbleSim.Runners];
     private static string _status;
 
     internal static bool IsOpen { get; private set; }
@@ -812,7 +812,7 @@ internal static class MarblesPanel
     {
         float y = Widgets.SectionHead(r, r.y, "Your Marble");
         float cell = (r.width - 4f * 4f) / 5f;
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < MarbleSim.Runners; i++)
         {
             int row = i / 5;
             int col = i % 5;
