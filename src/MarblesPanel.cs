@@ -774,23 +774,23 @@ internal static class MarblesPanel
 
         string line = Marbles.Names[_raceBacked] + " came " + Ordinal(_race.Place + 1);
         if (_race.Payout > 0) { line += "    " + _race.Payout + " " + Slots.Name(_raceCurrency); }
-        GUIStyle white = new GUIStyle(Theme.Wordmark)
+        GUIStyle lineStyle = new GUIStyle(Theme.Wordmark)
             { alignment = TextAnchor.MiddleCenter, fontSize = _race.Place == 0 ? 26 : 20,
               normal = { textColor = tone } };
 
         // The coin beside the line is the same one the marble was paid in, so the
         // eye can tell a gold win from any other at a glance.
         float icon = r.height * 0.6f;
-        float width = white.CalcSize(new GUIContent(line)).x;
+        float width = lineStyle.CalcSize(new GUIContent(line)).x;
         float total = width + icon + 14f;
         float left = r.center.x - total * 0.5f;
         if (_race.Payout > 0)
         {
             SlotArt.Draw(new Rect(left, r.center.y - icon * 0.5f, icon, icon), _raceCurrency, 1f);
-            GUI.Label(new Rect(left + icon + 14f, r.y, width, r.height), line, white);
+            GUI.Label(new Rect(left + icon + 14f, r.y, width, r.height), line, lineStyle);
             return;
         }
-        GUI.Label(r, line, white);
+        GUI.Label(r, line, lineStyle);
     }
 
     private static string Ordinal(int place)
@@ -874,10 +874,10 @@ internal static class MarblesPanel
 
         int maxStake = MaxStake(_currency);
         _stake = Mathf.Clamp(_stake, 1, maxStake);
-        float stake = 46f;
-        if (Widgets.PlateButton(new Rect(r.x, y, stake, 34f), "-") && !Running)
+        float buttonW = 46f;
+        if (Widgets.PlateButton(new Rect(r.x, y, buttonW, 34f), "-") && !Running)
         { _stake = Mathf.Max(1, _stake - 1); _typing = _stake.ToString(); }
-        Rect field = new Rect(r.x + stake + 8f, y, 110f, 34f);
+        Rect field = new Rect(r.x + buttonW + 8f, y, 110f, 34f);
         Art.DrawPanel(field, Theme.Carve);
         Art.DrawPanelEdge(field, Theme.BrassDim);
         GUIStyle box = new GUIStyle(Theme.Field)
@@ -898,9 +898,9 @@ internal static class MarblesPanel
             else if (typed.Length == 0) { _stake = 1; }
         }
         if (GUI.GetNameOfFocusedControl() != "huskarl.stake") { _typing = _stake.ToString(); }
-        if (Widgets.PlateButton(new Rect(field.xMax + 8f, y, stake, 34f), "+") && !Running)
+        if (Widgets.PlateButton(new Rect(field.xMax + 8f, y, buttonW, 34f), "+") && !Running)
         { _stake = Mathf.Min(maxStake, _stake + 1); _typing = _stake.ToString(); }
-        Rect max = new Rect(field.xMax + stake + 16f, y, 70f, 34f);
+        Rect max = new Rect(field.xMax + buttonW + 16f, y, 70f, 34f);
         if (Widgets.PlateButton(max, "Max") && !Running) { _stake = maxStake; _typing = _stake.ToString(); }
 
         DrawRaceButton(new Rect(max.xMax + 20f, y - 4f, 190f, 42f));
