@@ -263,11 +263,11 @@ namespace BRATAVIK.Huskarl
             {
                 if (!ball.Scored || _settled.Contains(ball)) continue;
                 _settled.Add(ball);
-                Take(ball);
+                Pay(ball);
             }
         }
 
-        private static void Take(Ball ball)
+        private static void Pay(Ball ball)
         {
             var player = Player.m_localPlayer;
             if (player == null) return;
@@ -619,8 +619,8 @@ namespace BRATAVIK.Huskarl
             float now = Time.realtimeSinceStartup;
             foreach (var spark in _sparks)
             {
-                float age = 1f - Mathf.Clamp01((now - spark.At) / LifeSeconds);
-                if (age <= 0f) continue;
+                float life = 1f - Mathf.Clamp01((now - spark.At) / LifeSeconds);
+                if (life <= 0f) continue;
                 var hit = On(spark.X, spark.Y);
                 // Six rays in a ring, so it reads as a puff rather than as the ball's wake.
                 for (int ray = 0; ray < 6; ray++)
@@ -628,10 +628,10 @@ namespace BRATAVIK.Huskarl
                     float angle = ray * Mathf.PI * 2f / 6f + spark.X;
                     // Flies further as it fades, which is what sells it as thrown off rather than
                     // sitting there.
-                    float travel = r * (0.9f + (1f - age) * 2.2f);
+                    float travel = r * (0.9f + (1f - life) * 2.2f);
                     var at = new Vector2(hit.x + Mathf.Cos(angle) * travel, hit.y + Mathf.Sin(angle) * travel);
-                    float size = 2f + age * 3.5f;
-                    Art.DrawGlow(new Rect(at.x - size, at.y - size, size * 2f, size * 2f), new Color(1f, 0.9f, 0.6f, age * 0.75f));
+                    float size = 2f + life * 3.5f;
+                    Art.DrawGlow(new Rect(at.x - size, at.y - size, size * 2f, size * 2f), new Color(1f, 0.9f, 0.6f, life * 0.75f));
                 }
             }
 
