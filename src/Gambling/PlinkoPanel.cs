@@ -287,7 +287,7 @@ namespace BRATAVIK.Huskarl
             else if (face.Items > 0) Payout.GiveOf(player, face.Symbol, face.Items);
 
             _haul.Add(face);
-            _flashes.Add(new Flash { Bucket = ball.Bucket, Until = Time.realtimeSinceStartup + 0.9f, Ink = RarityInk[(int)face.Rarity] });
+            _flashes.Add(new Flash { Bucket = ball.Bucket, Until = Time.realtimeSinceStartup + CatchSeconds, Ink = RarityInk[(int)face.Rarity] });
 
             // Every landing clicks; the better tiers add their own sting and a longer celebration.
             Sfx.ReelStop();
