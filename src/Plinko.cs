@@ -85,14 +85,14 @@ namespace BRATAVIK.Huskarl
         };
 
         private readonly int _seed;
-        private readonly double _ball;
+        private readonly double _ballPrice;
         private readonly Dictionary<int, Face> _frozen = new Dictionary<int, Face>();
 
         internal PlinkoRound(int seed)
         {
             _seed = seed;
             // One ball's share of the stake, in gold.
-            _ball = Math.Max(1, ConfigSync.Stake) / (double)PlinkoPanel.BallsPerStake;
+            _ballPrice = Math.Max(1, ConfigSync.Stake) / (double)PlinkoPanel.BallsPerStake;
         }
 
         internal bool IsFrozen(int bucket)
@@ -126,7 +126,7 @@ namespace BRATAVIK.Huskarl
             while ((int)rarity < weights.Length - 1 && roll >= weights[(int)rarity]) roll -= weights[(int)rarity++];
 
             // Any currency the face's worth buys at least one of, as often as the reels show it.
-            double worth = _ball * Plinko.RarityBoost[(int)rarity];
+            double worth = _ballPrice * Plinko.RarityBoost[(int)rarity];
             int total = 0;
             for (int s = (int)Symbol.Coin; s <= (int)Symbol.Sowilo; s++)
                 if (Slots.GoldValue[s] <= worth) total += Slots.DisplayWeight[s];
