@@ -386,8 +386,8 @@ namespace BRATAVIK.Huskarl
 		{
 			if (host == null) return null;
 
-			GameObject ash = GuiseEffects.EffectSource(donorPrefab);
-			if (ash == null)
+			GameObject effectSource = GuiseEffects.EffectSource(donorPrefab);
+			if (effectSource == null)
 			{
 				GuiseDiag.Say("borrowed '" + donorPrefab + "': that weapon has no effect to lend");
 				return null;
@@ -401,14 +401,14 @@ namespace BRATAVIK.Huskarl
 				return null;
 			}
 
-			GameObject ember = null;
+			GameObject harvest = null;
 
 			try
 			{
-				ember = new GameObject("GuiseHarvest");
-				ember.SetActive(false);
+				harvest = new GameObject("GuiseHarvest");
+				harvest.SetActive(false);
 
-				GameObject anchor = Object.Instantiate(ash, ember.transform, false);
+				GameObject anchor = Object.Instantiate(effectSource, harvest.transform, false);
 
 				// The donor's own scripts go before anything is read off it.
 				foreach (MonoBehaviour script in anchor.GetComponentsInChildren<MonoBehaviour>(true))
@@ -453,7 +453,7 @@ namespace BRATAVIK.Huskarl
 						ParticleSystem system = original;
 						if (i > 0)
 						{
-							GameObject copy = Object.Instantiate(original.gameObject, ember.transform, false);
+							GameObject copy = Object.Instantiate(original.gameObject, harvest.transform, false);
 							system = copy.GetComponent<ParticleSystem>();
 						}
 
@@ -487,7 +487,7 @@ namespace BRATAVIK.Huskarl
 			}
 			finally
 			{
-				if (ember != null) Object.Destroy(ember);
+				if (harvest != null) Object.Destroy(harvest);
 			}
 		}
 
