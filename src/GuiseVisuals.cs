@@ -64,7 +64,7 @@ namespace BRATAVIK.Huskarl
 			root.transform.localRotation = Quaternion.identity;
 			root.transform.localScale = Vector3.one;
 
-			GuiseLimbs pivot = root.AddComponent<GuiseLimbs>();
+			GuiseLimbs limbs = root.AddComponent<GuiseLimbs>();
 
 			for (int i = 0; i < blades.Count; i++)
 			{
@@ -76,7 +76,7 @@ namespace BRATAVIK.Huskarl
 				limb.transform.localRotation = Quaternion.identity;
 				limb.transform.localScale = Vector3.one;
 				limb.AddComponent<GuisePart>();
-				pivot.Limbs.Add(limb);
+				limbs.Limbs.Add(limb);
 
 				BuildShell(limb.transform, blade, element, owned);
 
@@ -429,7 +429,7 @@ namespace BRATAVIK.Huskarl
 				root.transform.localRotation = Quaternion.identity;
 				root.transform.localScale = Vector3.one;
 
-				GuiseLimbs pivot = root.AddComponent<GuiseLimbs>();
+				GuiseLimbs limbs = root.AddComponent<GuiseLimbs>();
 
 				bool anyConformed = false;
 
@@ -443,7 +443,7 @@ namespace BRATAVIK.Huskarl
 					limb.transform.localRotation = Quaternion.identity;
 					limb.transform.localScale = Vector3.one;
 					limb.AddComponent<GuisePart>();
-					pivot.Limbs.Add(limb);
+					limbs.Limbs.Add(limb);
 
 					foreach (ParticleSystem original in systems)
 					{
