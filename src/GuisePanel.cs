@@ -345,14 +345,14 @@ namespace BRATAVIK.Huskarl
         {
             // The slot being dressed wears the hovered or chosen look. Every other
             // slot keeps what the player has on.
-            string pivoted = _pick >= 0 && _pick < _gear.Count ? _gear[_pick].Slot : null;
+            string pickedSlot = _pick >= 0 && _pick < _gear.Count ? _gear[_pick].Slot : null;
 
             foreach (string slot in new[] {
                 "m_helmetItem", "m_chestItem", "m_legItem", "m_shoulderItem",
                 "m_utilityItem", "m_rightItem", "m_leftItem" })
             {
                 string look;
-                if (slot == pivoted)
+                if (slot == pickedSlot)
                 {
                     var item = _gear[_pick].Item;
                     look = _hovered;
@@ -363,7 +363,7 @@ namespace BRATAVIK.Huskarl
                     // Hidden shows as an empty slot.
                     if (look == "*hidden") look = "";
                 }
-                else look = Equipped(player, slot);
+                else look = EquippedLook(player, slot);
 
                 ItemPreview.Dress(slot, look);
             }
@@ -381,7 +381,7 @@ namespace BRATAVIK.Huskarl
         }
 
         // The look of what the player has in another slot; empty when the slot is.
-        private static string Equipped(Player player, string slot)
+        private static string EquippedLook(Player player, string slot)
         {
             try
             {
