@@ -32,24 +32,24 @@ namespace BRATAVIK.Huskarl
         // ObjectDB instance changes.
         internal static List<Donor> All()
         {
-            var ldb = ObjectDB.instance;
-            if (ldb == null || ldb.m_items == null) return Found;
-            int instanceId = ldb.GetInstanceID();
+            var db = ObjectDB.instance;
+            if (db == null || db.m_items == null) return Found;
+            int instanceId = db.GetInstanceID();
             if (instanceId == _builtFor) return Found;
             _builtFor = instanceId;
             Found.Clear();
             try
             {
-                foreach (var found in ldb.m_items)
+                foreach (var prefab in db.m_items)
                 {
-                    if (found == null) continue;
-                    var item = found.GetComponent<ItemDrop>();
+                    if (prefab == null) continue;
+                    var item = prefab.GetComponent<ItemDrop>();
                     if (item == null || item.m_itemData == null || item.m_itemData.m_shared == null)
                         continue;
                     if (!GuiseKind.Holdable(item.m_itemData.m_shared)) continue;
                     var effect = Curation(Localization.instance.Localize(item.m_itemData.m_shared.m_name));
                     if (effect == null) continue;
-                    var attach = Attach(found);
+                    var attach = Attach(prefab);
                     if (attach == null) continue;
                     int systems = attach.GetComponentsInChildren<ParticleSystem>(true).Length;
                     // Under each shown name, the donor with the most particle systems wins.
@@ -62,7 +62,7 @@ namespace BRATAVIK.Huskarl
                         if (systems <= Found[existing].Systems) continue;
                         Found.RemoveAt(existing);
                     }
-                    Found.Add(new Donor { Prefab = found.name, Name = effect, Systems = systems });
+                    Found.Add(new Donor { Prefab = prefab.name, Name = effect, Systems = systems });
                 }
 
                 // Alphabetical by the shown name, so the order is the same every time.
@@ -77,8 +77,8 @@ namespace BRATAVIK.Huskarl
         // The effect-bearing attach under the named item prefab, or null.
         internal static GameObject EffectSource(string prefabName)
         {
-            var ldb = ObjectDB.instance;
-            var prefab = ldb == null ? null : ldb.GetItemPrefab(prefabName);
+            var db = ObjectDB.instance;
+            var prefab = db == null ? null : db.GetItemPrefab(prefabName);
             if (prefab == null) return null;
             return Attach(prefab);
         }
@@ -122,20 +122,20 @@ namespace BRATAVIK.Huskarl
         internal static List<Donor> Candidates()
         {
             var candidates = new List<Donor>();
-            var ldb = ObjectDB.instance;
-            if (ldb == null || ldb.m_items == null) return candidates;
-            foreach (var found in ldb.m_items)
+            var db = ObjectDB.instance;
+            if (db == null || db.m_items == null) return candidates;
+            foreach (var prefab in db.m_items)
             {
-                if (found == null) continue;
-                var item = found.GetComponent<ItemDrop>();
+                if (prefab == null) continue;
+                var item = prefab.GetComponent<ItemDrop>();
                 if (item == null || item.m_itemData == null || item.m_itemData.m_shared == null)
                     continue;
                 if (!GuiseKind.Holdable(item.m_itemData.m_shared)) continue;
-                var attach = Attach(found);
+                var attach = Attach(prefab);
                 if (attach == null) continue;
                 candidates.Add(new Donor
                 {
-                    Prefab = found.name,
+                    Prefab = prefab.name,
                     Name = Localization.instance.Localize(item.m_itemData.m_shared.m_name),
                     Systems = attach.GetComponentsInChildren<ParticleSystem>(true).Length
                 });
