@@ -182,7 +182,7 @@ namespace BRATAVIK.Huskarl
         /// Toggle rendering, emission and behaviours rather than deactivating the object, so its stored
         /// active state is never overwritten.
         /// </summary>
-        private static void Silence(GameObject go, bool show)
+        private static void Show(GameObject go, bool show)
         {
             if (go == null) { return; }
 
@@ -210,7 +210,7 @@ namespace BRATAVIK.Huskarl
             for (int i = 0; i < behaviours.Length; ++i)
             {
                 Behaviour behaviour = behaviours[i];
-                if (behaviour == null || ((object)behaviour).GetType().Name == "GlowLimbs") { continue; }
+                if (behaviour == null || behaviour.GetType().Name == "GlowLimbs") { continue; }
 
                 behaviour.enabled = show;
             }
@@ -230,22 +230,22 @@ namespace BRATAVIK.Huskarl
             for (int i = 0; i < components.Length; ++i)
             {
                 Component glow = components[i];
-                if (glow == null || ((object)glow).GetType().Name != "GlowLimbs") { continue; }
+                if (glow == null || glow.GetType().Name != "GlowLimbs") { continue; }
 
                 found = true;
 
-                FieldInfo field = ((object)glow).GetType().GetField("Limbs",
+                FieldInfo field = glow.GetType().GetField("Limbs",
                     BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 IEnumerable<GameObject> limbs = field == null ? null : field.GetValue(glow) as IEnumerable<GameObject>;
                 if (limbs != null)
                 {
                     foreach (GameObject limb in limbs)
                     {
-                        if (limb != null) { Silence(limb, show); }
+                        if (limb != null) { Show(limb, show); }
                     }
                 }
 
-                Silence(glow.gameObject, show);
+                Show(glow.gameObject, show);
             }
 
             if (!show && !found) { GuiseDiag.Say("enchant: no GlowLimbs anywhere under this weapon"); }
