@@ -259,7 +259,7 @@ namespace BRATAVIK.Huskarl
             float footerTop = page.yMax - 44f;
             var content = new Rect(page.x, top, page.width, footerTop - top - 14f);
 
-            var animated = GUI.color;
+            var saved = GUI.color;
             float progress = Mathf.Clamp01((Time.realtimeSinceStartup - _tabAnimAt) / 0.18f);
             if (progress < 1f)
             {
@@ -268,7 +268,7 @@ namespace BRATAVIK.Huskarl
                 content.x += (1f - spring) * 26f;
             }
             DrawContent(content);
-            GUI.color = animated;
+            GUI.color = saved;
 
             DrawFooter(new Rect(page.x, footerTop, page.width, 44f));
 
@@ -580,8 +580,8 @@ namespace BRATAVIK.Huskarl
             if (Widgets.PlateButton(new Rect(u + 212f, y, 120f, 34f), "Revert", false))
                 _editing = _selected.CurrentLook();
 
-            var grid = new Rect(r.x + pickerW + 24f, r.y + 26f, r.width - pickerW - 24f, r.yMax - r.y - 26f);
-            Preview.Draw(grid);
+            var previewArea = new Rect(r.x + pickerW + 24f, r.y + 26f, r.width - pickerW - 24f, r.yMax - r.y - 26f);
+            Preview.Draw(previewArea);
         }
 
         static float Cycler(Rect r, string label, List<ItemDrop> options, ref string chosen, bool allowNone = false)
