@@ -68,12 +68,12 @@ namespace BRATAVIK.Huskarl
                 foreach (DictionaryEntry pair in table)
                 {
                     var key = pair.Key as Character;
-                    var tidUp = key == null;
+                    var forget = key == null;
                     if (character != null && pair.Key == (object)character)
                     {
-                        tidUp = true;
+                        forget = true;
                     }
-                    if (!tidUp)
+                    if (!forget)
                     {
                         continue;
                     }
