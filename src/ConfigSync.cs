@@ -29,7 +29,7 @@ namespace BRATAVIK.Huskarl
         internal static SlotPrize[] Table { get; private set; } = Slots.DefaultTable();
 
         /// <summary>Gold per pull, as the server decides it.</summary>
-        internal static int Stake { get; private set; } = 20;
+        internal static int Stake { get; private set; } = Slots.DefaultStake;
 
         /// <summary>
         /// What each row of the table is made of, in the same order as the table.
@@ -86,10 +86,10 @@ namespace BRATAVIK.Huskarl
                 if (File.Exists(aside)) File.Delete(aside);
                 File.Move(Path, aside);
                 Prefabs = Slots.DefaultPrefabs(); Currency.Forget();
-                File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), 20, Currency.Sensible()));
+                File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), Slots.DefaultStake, Currency.Sensible()));
 
                 Table = Slots.DefaultTable();
-                Stake = 20;
+                Stake = Slots.DefaultStake;
 
                 HuskarlPlugin.Log.LogWarning($"Huskarl: this server's paytable was version {from} and the mod ships 1, " +
                     $"so it has been REPLACED with the current one. Your old file is at {aside}. " +
@@ -106,7 +106,7 @@ namespace BRATAVIK.Huskarl
         internal static void Reset()
         {
             Table = Slots.DefaultTable();
-            Stake = 20;
+            Stake = Slots.DefaultStake;
             Prefabs = Slots.DefaultPrefabs();
             FromServer = false;
         }
@@ -122,9 +122,9 @@ namespace BRATAVIK.Huskarl
                 if (!File.Exists(Path))
                 {
                     Prefabs = Slots.DefaultPrefabs(); Currency.Forget();
-                    File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), 20, Currency.Sensible()));
+                    File.WriteAllText(Path, Slots.ToText(Slots.DefaultTable(), Slots.DefaultStake, Currency.Sensible()));
                     Table = Slots.DefaultTable();
-                    Stake = 20;
+                    Stake = Slots.DefaultStake;
                     HuskarlPlugin.Log.LogInfo($"Huskarl: wrote a starting paytable to {Path}.");
                     return;
                 }
@@ -139,7 +139,7 @@ namespace BRATAVIK.Huskarl
                 // than trusted because nothing in it is internally wrong - which is
                 // what let a file of yesterday's pricing through indefinitely.
                 // See Migrate for why it is moved aside rather than edited in place.
-                if (!pinned && version < 1) Migrate(version);
+                if (!pinned && version < Slots.PaytableVersion) Migrate(version);
 
                 double total = Slots.TotalRate(Table);
                 if (Math.Abs(total - 1.0) > 0.005)
@@ -158,7 +158,7 @@ namespace BRATAVIK.Huskarl
             catch (Exception e)
             {
                 Safety.Failed("ConfigSync.LoadFromDisk", e);
-                Table = Slots.DefaultTable(); Stake = 20;
+                Table = Slots.DefaultTable(); Stake = Slots.DefaultStake;
             }
         }
 
