@@ -423,7 +423,7 @@ namespace BRATAVIK.Huskarl
                 return;
             }
             // Clamped rather than refused.
-            if (amount > 1000000000000L) amount = 1000000000000L;
+            if (amount > BRATAVIK.Shared.BankLedger.Ceiling) amount = BRATAVIK.Shared.BankLedger.Ceiling;
 
             Bank.Set(player, currency, amount);
             args.Context.AddString($"Huskarl: your {currency.Label} balance is now " +
