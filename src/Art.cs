@@ -41,7 +41,7 @@ namespace BRATAVIK.Huskarl
             {
                 Rays = Finish(SlotArtwork.Rays(256, 12), 256, 256, "HuskarlRays");
                 Vignette = Finish(SlotArtwork.Vignette(128, PanelRadius, 0.55), 128, 128, "HuskarlVignette");
-                Shadow = Finish(SlotArtwork.Shadow(128, PanelRadius, 14d), 128, 128, "HuskarlShadow");
+                Shadow = Finish(SlotArtwork.Shadow(128, PanelRadius, SlotArtwork.ShadowSpread), 128, 128, "HuskarlShadow");
                 BevelUp = Finish(SlotArtwork.Bevel(128, PanelRadius, 7d, true), 128, 128, "HuskarlBevelUp");
                 BevelDown = Finish(SlotArtwork.Bevel(128, PanelRadius, 7d, false), 128, 128, "HuskarlBevelDown");
                 Sheen = Finish(SlotArtwork.Sheen(8, 128), 8, 128, "HuskarlSheen");
@@ -61,7 +61,7 @@ namespace BRATAVIK.Huskarl
                     normal = { background = PanelEdge },
                     border = new RectOffset(PanelBorder, PanelBorder, PanelBorder, PanelBorder)
                 };
-                ShadowStyle = Slice(Shadow, 34);
+                ShadowStyle = Slice(Shadow, SlotArtwork.DepthBorder);
                 BevelUpStyle = Slice(BevelUp, PanelBorder);
                 BevelDownStyle = Slice(BevelDown, PanelBorder);
             }
