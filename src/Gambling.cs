@@ -16,7 +16,7 @@ namespace BRATAVIK.Huskarl
 
         internal const float MaxBonus = 0.1f;
         private const string SkillName = "Gambling";
-        private const string NameKey_ = "skill_";
+        private const string NameKeyPrefix = "skill_";
 
         // The configured stake, never below one.
         private static int ReferenceWager
@@ -150,7 +150,7 @@ namespace BRATAVIK.Huskarl
         // Lets Name write the entry again.
         internal static void Forget() { _named = false; }
 
-        private static readonly string NameKey = NameKey_ + ((int)Skill).ToString().ToLowerInvariant();
+        private static readonly string NameKey = NameKeyPrefix + ((int)Skill).ToString().ToLowerInvariant();
         private static readonly string NameToken = "$" + NameKey;
     }
 
