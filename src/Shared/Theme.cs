@@ -261,8 +261,7 @@ namespace BRATAVIK.Shared
             string up = s.ToUpperInvariant();
             for (int i = 0; i < up.Length; i++)
             {
-                char c = up[i];
-                sb.Append(c).Append(' ');
+                sb.Append(up[i]).Append(' ');
             }
             return sb.ToString().TrimEnd();
         }
