@@ -378,7 +378,7 @@ namespace BRATAVIK.Shared
             return new Color(r / 255f, g / 255f, b / 255f, a);
         }
 
-        // anti-flicker rule 1: textures are immortal HideAndDontSave
+        // anti-flicker: textures are immortal HideAndDontSave
         private static Texture2D Finish(Texture2D t)
         {
             t.hideFlags = HideFlags.HideAndDontSave;
