@@ -292,7 +292,7 @@ namespace BRATAVIK.Huskarl
             // Every landing clicks; the better tiers add their own sting and a longer celebration.
             Sfx.ReelStop();
             _celebrateRarity = face.Rarity;
-            _celebrateUntil = Time.realtimeSinceStartup + ((int)face.Rarity >= (int)Rarity.Rare ? CelebrateSeconds : 1.1f);
+            _celebrateUntil = Time.realtimeSinceStartup + (face.Rarity >= Rarity.Rare ? CelebrateSeconds : 1.1f);
             switch (face.Rarity)
             {
                 case Rarity.Fabled: Sfx.Jackpot(); break;
@@ -559,7 +559,7 @@ namespace BRATAVIK.Huskarl
 
                 // The cascade bucket pulses; rare buckets glow, and settled ones glow a little more.
                 float glow = face.Cascade ? 0.45f + 0.25f * Art.Ease.Pulse(3.2f)
-                           : (int)face.Rarity >= (int)Rarity.Rare ? (settled ? 0.5f : 0.34f)
+                           : face.Rarity >= Rarity.Rare ? (settled ? 0.5f : 0.34f)
                            : settled ? 0.22f : 0f;
                 // A paid ball lights its bucket whatever the bucket usually says of itself: a dim
                 // common bucket has to visibly take the hit.
@@ -741,7 +741,7 @@ namespace BRATAVIK.Huskarl
                 bool common = face.Rarity == Rarity.Common;
                 Art.DrawSurface(card, Art.Elevation.Raised, new Color(Theme.Stone.r, Theme.Stone.g, Theme.Stone.b, 0.7f),
                     new Color(colour.r, colour.g, colour.b, common ? 0.35f : 0.9f));
-                if ((int)face.Rarity >= (int)Rarity.Rare) Art.DrawGlow(card, new Color(colour.r, colour.g, colour.b, common ? 0f : 0.22f));
+                if (face.Rarity >= Rarity.Rare) Art.DrawGlow(card, new Color(colour.r, colour.g, colour.b, common ? 0f : 0.22f));
                 SlotArt.Draw(new Rect(card.x + 9f, card.y + 9f, 22f, 22f), face.Symbol, 1f);
                 GUI.Label(new Rect(card.x + 40f, card.y, card.width - 48f, card.height), Plinko.Describe(face),
                     new GUIStyle(Theme.Body) { alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Clip, fontStyle = common ? FontStyle.Normal : FontStyle.Bold, normal = { textColor = common ? Theme.Text : colour } });
