@@ -98,7 +98,7 @@ namespace BRATAVIK.Huskarl
             Art.EnsureBuilt();
 
             float width = Mathf.Min(1060f, Screen.width - 80);
-            float height = Mathf.Min(CabinetHeight, (float)Screen.height - 60);
+            float height = Mathf.Min(CabinetHeight, Screen.height - 60);
             _window = new Rect((Screen.width - width) * 0.5f, (Screen.height - height) * 0.5f, width, height);
         }
 
